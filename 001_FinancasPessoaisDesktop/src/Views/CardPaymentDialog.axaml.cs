@@ -1,0 +1,28 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using FinancasPessoais.Desktop.ViewModels;
+
+namespace FinancasPessoais.Desktop.Views;
+
+public partial class CardPaymentDialog : Window
+{
+    public CardPaymentDialog()
+    {
+        InitializeComponent();
+    }
+
+    public CardPaymentDialog(CardPaymentViewModel vm) : this()
+    {
+        DataContext = vm;
+    }
+
+    private void OnConfirmClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not CardPaymentViewModel vm || !vm.IsValid)
+            return;
+
+        Close(vm.ToChoice());
+    }
+
+    private void OnCancelClick(object? sender, RoutedEventArgs e) => Close(null);
+}

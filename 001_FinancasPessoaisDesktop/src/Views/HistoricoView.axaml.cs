@@ -1,0 +1,81 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using FinancasPessoais.Desktop.ViewModels;
+using System.ComponentModel;
+using System.Threading.Tasks;
+
+namespace FinancasPessoais.Desktop.Views;
+
+public partial class HistoricoView : UserControl
+{
+    public HistoricoView()
+    {
+        InitializeComponent();
+
+        DataContextChanged += OnDataContextChanged;
+    }
+
+    // Quando o VM chegar, injeta dialog e (re)constrói colunas
+    private void OnDataContextChanged(object? sender, EventArgs e)
+    {
+        if (DataContext is HistoricoViewModel vm)
+        {
+            vm.PickSaveFileAsync = PickSaveFileAsync; // <- injeção
+            vm.PropertyChanged += OnVmPropertyChanged;
+            RebuildColumns(vm);
+        }
+    }
+
+    // Se Contas mudar (ex.: recarregou), reconstitui colunas
+    private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(HistoricoViewModel.Contas))
+        {
+            if (sender is HistoricoViewModel vm) RebuildColumns(vm);
+        }
+    }
+
+void RebuildColumns(HistoricoViewModel vm)
+{
+    HistoricoGrid.Columns.Clear();
+
+    HistoricoGrid.Columns.Add(new DataGridTextColumn {
+        Header = "Fim do mês",
+        Binding = new Avalonia.Data.Binding("FimMes") { StringFormat = "MMM yyyy" },
+        Width = new DataGridLength(120)
+    });
+
+    for (int i = 0; i < vm.Contas.Count; i++)
+    {
+        HistoricoGrid.Columns.Add(new DataGridTextColumn {
+            Header = vm.Contas[i].Nome,
+            Binding = new Avalonia.Data.Binding($"SaldosPorConta[{i}]") { StringFormat = "N2" },
+            Width = new DataGridLength(1, DataGridLengthUnitType.Star)
+        });
+    }
+
+    HistoricoGrid.Columns.Add(new DataGridTextColumn {
+        Header = "Total",
+        Binding = new Avalonia.Data.Binding("Total") { StringFormat = "N2" },
+        Width = new DataGridLength(120)
+    });
+}
+
+
+    private async Task<string?> PickSaveFileAsync(string defaultName)
+    {
+        var top = TopLevel.GetTopLevel(this);
+        if (top is null) return null;
+
+        var file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Exportar histórico",
+            SuggestedFileName = defaultName,
+            DefaultExtension = "csv",
+            FileTypeChoices = new[] { new FilePickerFileType("CSV") { Patterns = new[] { "*.csv" } } }
+        });
+
+        return file?.Path?.LocalPath; // retorna caminho local
+    }
+}

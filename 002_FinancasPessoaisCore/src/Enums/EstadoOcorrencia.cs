@@ -1,0 +1,9 @@
+namespace FinancasPessoais.Core.Enums;
+
+public enum EstadoOcorrencia
+{
+    Pendente = 0,
+    Confirmado,
+    Adiado,
+    Saltado,
+}

@@ -1,0 +1,8 @@
+namespace FinancasPessoais.Core.Enums;
+
+public enum TipoCategoria
+{
+    Receita = 0,
+    Despesa,
+    Ambas,
+}

@@ -1,0 +1,7 @@
+namespace FinancasPessoais.Core.Repositories;
+
+public interface IDesignacaoRepository
+{
+    Task<IReadOnlyList<string>> GetAllNamesAsync(CancellationToken ct = default);
+    Task EnsureExistsAsync(string nome, CancellationToken ct = default);
+}
