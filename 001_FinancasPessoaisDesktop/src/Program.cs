@@ -31,7 +31,7 @@ static class Program
     /// Assigned once in Main by BuildServices; before that the default! value is null despite the
     /// non-nullable type.
     /// </summary>
-    public static IServiceProvider Services { get; private set; } = default!;
+    public static IServiceProvider Services { get; internal set; } = default!;
 
     [STAThread]
     public static void Main(string[] args)
@@ -113,7 +113,7 @@ static class Program
             .WithInterFont()
             .LogToTrace();
 
-    private static IServiceProvider BuildServices()
+    internal static IServiceProvider BuildServices()
     {
         var services = new ServiceCollection();
 

@@ -24,7 +24,7 @@ public partial class AccountEditorViewModel : ObservableObject
     private readonly CreditFacility _facility;
     private readonly CreditCard _card;
 
-    public AccountEditorViewModel(Account? existing, CreditFacility? facility = null, CreditCard? card = null)
+    public AccountEditorViewModel(Account? existing = null, CreditFacility? facility = null, CreditCard? card = null)
     {
         if (existing == null)
         {

@@ -121,7 +121,7 @@ public partial class AgendaViewModel : ObservableObject
         // Contas crediárias têm movimento próprio e ficariam penduradas
         // se tivessem vínculos de saldo.
         var accounts = (await _accountRepo.GetAllAsync())
-            .Where(a => a.Ativa && a.Tipo != TipoConta.Crediaria)
+            .Where(a => a.Ativa && a.Tipo != TipoConta.Credito)
             .ToList();
         if (accounts.Count == 0)
         {
@@ -148,7 +148,7 @@ public partial class AgendaViewModel : ObservableObject
 
         // Crediárias passam pelo ecrã de crédito.
         var accounts = (await _accountRepo.GetAllAsync())
-            .Where(a => a.Tipo != TipoConta.Crediaria)
+            .Where(a => a.Tipo != TipoConta.Credito)
             .ToList();
 
         var editorVm = new RecurringEditorViewModel(accounts, _subcategoryRepo, existing, occurrence);
@@ -163,7 +163,7 @@ public partial class AgendaViewModel : ObservableObject
             && novaData != occurrence.DataPrevista)
         {
             var r = await _service.PostponeAsync(occId, novaData);
-            if (r == PostponeResult.JaExiste && ShowAlertAsync is not null)
+            if (r == PostponeResult.DataOcupada && ShowAlertAsync is not null)
                 await ShowAlertAsync($"Já existe uma ocorrência desta recorrência em {novaData:dd/MM/yyyy}. A data não foi alterada.");
         }
 
@@ -199,7 +199,7 @@ public partial class AgendaViewModel : ObservableObject
 
         var accounts = (await _accountRepo.GetAllAsync())
             .Where(a => !a.Tipo.EhPassivo())
-            .Where(a => a.Tipo != TipoConta.Crediaria)
+            .Where(a => a.Tipo != TipoConta.Credito)
             .Where(a => a.Ativa)
             .ToList();
         if (accounts.Count == 0)

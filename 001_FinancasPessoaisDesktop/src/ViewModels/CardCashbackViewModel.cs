@@ -105,7 +105,7 @@ public partial class CardCashbackViewModel : ObservableObject
         // Without a callback, or when the dialog returns null, the list and selection stay
         // unchanged.
         if (OpenNewCategoryAsync is null) return;
-        var nova = await OpenNewCategoryAsync(TipoMovimento.NotaDeCredito);
+        var nova = await OpenNewCategoryAsync(TipoMovimento.Reembolso);
         if (nova is null) return;
         // The new option is added before it is selected, so the selected item is part of the bound
         // list.

@@ -135,7 +135,7 @@ public partial class DesignationReportViewModel : ReportViewModelBase
         };
     }
 
-    protected override string FileBaseName => SelectedTipo.Tipo == TipoMovimento.Despesa
+    protected override string FileBaseName => SelectedTipo.Tipo == TipoMovimento.Saida
         ? "despesas-designacao"
         : "receitas-designacao";
 }

@@ -25,8 +25,8 @@ public partial class MovementEditorViewModel : ObservableObject
     // Tipos selecionáveis no combo de Tipo.
     public static TipoMovimento[] TiposPermitidos { get; } =
     [
-        TipoMovimento.Credito,
-        TipoMovimento.Debito
+        TipoMovimento.Entrada,
+        TipoMovimento.Saida
     ];
 
     /// <summary>
@@ -60,7 +60,7 @@ public partial class MovementEditorViewModel : ObservableObject
     /// <summary>
     /// Changing the type also changes whether transfer parts are allowed, which is only for debits.
     /// </summary>
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(AllowTransferSplits))] private TipoMovimento _tipo = TipoMovimento.Debito;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(AllowTransferSplits))] private TipoMovimento _tipo = TipoMovimento.Saida;
 
     /// <summary>Descrições distintas já usadas nos movimentos — fonte do autocompletar.</summary>
     public IReadOnlyList<string> Designacoes { get; }
@@ -168,7 +168,7 @@ public partial class MovementEditorViewModel : ObservableObject
         ISubcategoryRepository subcatRepo,
         IAttachmentService attachments,
         IReadOnlyList<string> designacoes,
-        Movement? existing)
+        Movement? existing = null)
     {
         Accounts = accounts;
         Designacoes = designacoes;
@@ -358,7 +358,7 @@ public partial class MovementEditorViewModel : ObservableObject
     }
 
     public decimal SomaSplits => Splits.Sum(s => s.Valor);
-    public bool AllowTransferSplits => Tipo == TipoMovimento.Debito;
+    public bool AllowTransferSplits => Tipo == TipoMovimento.Saida;
 
     /// <summary>Outras contas activas (excluindo a conta origem) para o ComboBox de Destino em Transfer-split.</summary>
     public IEnumerable<Account> TransferAccountOptions

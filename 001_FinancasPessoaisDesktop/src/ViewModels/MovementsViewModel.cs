@@ -140,11 +140,11 @@ public partial class MovementsViewModel : ObservableObject
     }
 
     public MovementFilter BuildFilter() => new(
-        From: SelectedMes?.Desde,
-        To: SelectedMes?.Ate,
+        DesdeData: SelectedMes?.Desde,
+        AteData: SelectedMes?.Ate,
         AccountId: SelectedConta?.Id,
         Tipo: SelectedTipo?.Tipo,
-        Search: string.IsNullOrWhiteSpace(SearchText) ? null : SearchText,
+        Pesquisa: string.IsNullOrWhiteSpace(SearchText) ? null : SearchText,
         SubcategoryId: SelectedSubcategoria?.Id);
 
     private async Task ReloadMovementsAsync()
@@ -189,14 +189,11 @@ public partial class MovementsViewModel : ObservableObject
     // Perna OUT de transferência = saída.
     private static decimal SignedDelta(TipoMovimento tipo, decimal valor) => tipo switch
     {
-        TipoMovimento.Receita => valor,
-        TipoMovimento.Despesa => -valor,
+        TipoMovimento.Entrada => valor,
+        TipoMovimento.Saida => -valor,
         TipoMovimento.Transferencia => -valor,
-        TipoMovimento.Carregamento => valor,
-        TipoMovimento.PagamentoCartao => -valor,
         TipoMovimento.CompraCartao => valor,
-        TipoMovimento.ReembolsoCartao => -valor,
-        TipoMovimento.Ajuste => decimal.Zero,
+        TipoMovimento.Reembolso => -valor,
         _ => decimal.Zero,
     };
 
@@ -271,7 +268,7 @@ public partial class MovementsViewModel : ObservableObject
             await EditCardPurchaseAsync(Selected.Id);
             return;
         }
-        if (Selected.Tipo == TipoMovimento.ReembolsoCartao)
+        if (Selected.Tipo == TipoMovimento.Reembolso)
         {
             await EditCashbackAsync(Selected.Id);
             return;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -14,7 +15,8 @@ namespace FinancasPessoais.Desktop.ViewModels;
 /// <summary>
 /// VM da página Património.
 /// Totais de Ativos, Passivos e Líquido, com gráfico de linha
-/// e tabela detalhada por mês.
+/// e tabela detalhada por mês. A janela mostrada são os últimos
+/// <see cref="MesesSelected"/> meses (6/12/18/24/36).
 /// </summary>
 public partial class PatrimonioViewModel : ObservableObject
 {
@@ -30,6 +32,14 @@ public partial class PatrimonioViewModel : ObservableObject
     [ObservableProperty] private decimal _ativos;
     [ObservableProperty] private decimal _passivos;
     [ObservableProperty] private decimal _liquido;
+
+    /// <summary>Resumo: últimos valores + delta face ao mês/ponto anterior.</summary>
+    [ObservableProperty] private decimal _actual;
+    [ObservableProperty] private decimal _anterior;
+    [ObservableProperty] private decimal _delta;
+
+    [ObservableProperty] private int _mesesSelected = 12;
+    public int[] MesesOpcoes { get; } = new int[] { 6, 12, 18, 24, 36 };
 
     [ObservableProperty] private bool _isBusy;
     [ObservableProperty] private bool _hasData;
@@ -50,6 +60,8 @@ public partial class PatrimonioViewModel : ObservableObject
         {
             var hoje = DateOnly.FromDateTime(DateTime.Today);
             var snapshot = await _balanceService.GetPatrimonioAsync(hoje);
+            // Janela: as últimas MesesSelected linhas (fim de mês) do snapshot.
+            snapshot = snapshot with { Linhas = snapshot.Linhas.TakeLast(MesesSelected).ToList() };
 
             Ativos    = snapshot.Ativos;
             Passivos  = snapshot.Passivos;
@@ -59,6 +71,30 @@ public partial class PatrimonioViewModel : ObservableObject
             // Tabela mostra o mais recente em cima; o gráfico desenha no ordem cronológica.
             foreach (var l in snapshot.Linhas.Reverse()) Linhas.Add(l);
 
+            // Resumo
+            if (snapshot.Linhas.Count > 0)
+            {
+                var ultima = snapshot.Linhas[^1];
+                Actual = ultima.Liquido;
+                if (snapshot.Linhas.Count > 1)
+                {
+                    var penultima = snapshot.Linhas[^2];
+                    Anterior = penultima.Liquido;
+                    Delta    = Actual - Anterior;
+                }
+                else
+                {
+                    Anterior = 0m;
+                    Delta    = 0m;
+                }
+            }
+            else
+            {
+                Actual   = 0m;
+                Anterior = 0m;
+                Delta    = 0m;
+            }
+
             HasData = snapshot.HasData;
             UltimaAtualizacao = DateTime.Now;
             BuildChart(snapshot);
@@ -67,6 +103,21 @@ public partial class PatrimonioViewModel : ObservableObject
         {
             IsBusy = false;
         }
+    }
+
+    private async Task SafeRefreshAsync()
+    {
+        try { await LoadAsync(); } catch (Exception ex) {
+            Debug.WriteLine($"[Patrimonio] SafeRefreshAsync: {ex.Message}");
+        }
+    }
+
+    [RelayCommand]
+    public async Task SelectMesesAsync(int meses)
+    {
+        if (MesesSelected == meses) return;
+        MesesSelected = meses;
+        await SafeRefreshAsync();
     }
 
     private void BuildChart(PatrimonioSnapshot snapshot)

@@ -20,6 +20,7 @@ public record PurchaseInput(decimal Valor, string Descricao, IReadOnlyList<Movem
 /// </summary>
 public partial class RegisterPurchaseViewModel : ObservableObject
 {
+    /// <summary>Valor único da compra.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsValid))]
     [NotifyPropertyChangedFor(nameof(SplitsBalanceOk))]
@@ -65,12 +66,15 @@ public partial class RegisterPurchaseViewModel : ObservableObject
     {
     }
 
+    /// <summary>Lista de subcategorias (linhas) do split.</summary>
     public ObservableCollection<SplitRow> Splits { get; } = new();
 
+    /// <summary>Descrição da compra (ex: "Auchan", "Netflix").</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsValid))]
     private string _descricao = string.Empty;
 
+    /// <summary>Data da compra.</summary>
     [ObservableProperty] private DateTimeOffset _data = DateTimeOffset.Now;
 
     /// <summary>Quadro de edição (existing != null preenche os campos).</summary>
@@ -119,9 +123,13 @@ public partial class RegisterPurchaseViewModel : ObservableObject
 
     public decimal SomaSplits => Splits.Sum(s => s.Valor);
 
-    /// <summary>True quando há mais que um split OU um split de transferência.</summary>
+    /// <summary>
+    /// Indicador visual: o modal está "no modo dividido"? True quando há mais que um
+    /// split OU um split de transferência.
+    /// </summary>
     public bool IsDividido => Splits.Count > 1 || Splits.Any(s => s.IsTransfer);
 
+    /// <summary>Linha do 1º split.</summary>
     public SplitRow? PrimeiroSplit => Splits.FirstOrDefault();
 
     public bool SplitsBalanceOk => IsDividido
@@ -130,6 +138,7 @@ public partial class RegisterPurchaseViewModel : ObservableObject
             : s.SelectedSubcategory is not null) && SomaSplits == Valor
         : PrimeiroSplit?.SelectedSubcategory is not null;
 
+    /// <summary>Resumo textual actual dos splits.</summary>
     public string SplitsSummary => IsDividido
         ? $"{Splits.Count} partes · soma {SomaSplits:N2} € de {Valor:N2} € {(SomaSplits == Valor ? "✓" : "≠")}"
         : string.Empty;
@@ -145,12 +154,13 @@ public partial class RegisterPurchaseViewModel : ObservableObject
     /// <summary>Pede à janela que crie uma nova categoria.</summary>
     public Func<TipoMovimento, Task<SubcategoryOption?>>? OpenNewCategoryAsync { get; set; }
 
+    /// <summary>Abre o diálogo "Criar nova categoria" sem sair do formulário.</summary>
     [RelayCommand]
     private async Task NovaCategoriaAsync()
     {
         if (OpenNewCategoryAsync is null) return;
         // Compra no cartão é sempre despesa.
-        var nova = await OpenNewCategoryAsync(TipoMovimento.Despesa);
+        var nova = await OpenNewCategoryAsync(TipoMovimento.Saida);
         if (nova is null)
             return;
         Subcategorias.Add(nova);
@@ -158,19 +168,20 @@ public partial class RegisterPurchaseViewModel : ObservableObject
             s.SelectedSubcategory = nova;
     }
 
+    /// <summary>Divide a compra por várias subcategorias.</summary>
     [RelayCommand]
     private async Task DividirAsync()
     {
         if (OpenSplitEditorAsync is null)
             return;
         var editor = new SplitEditorViewModel(
-            valor: Valor,
+            valorMovimento: Valor,
             descricao: string.IsNullOrWhiteSpace(Descricao) ? "(compra sem descrição)" : Descricao,
-            subcategorias: Subcategorias.ToList(),
-            transferAccounts: TransferAccountOptions,
-            allowNewSubcategoria: true,
-            dialogTipo: TipoMovimento.Despesa,
-            existingSplits: Splits.Where(s => s.SelectedSubcategory is not null || s.SelectedTransferAccount is not null));
+            subcategoryOptions: Subcategorias.ToList(),
+            transferAccountOptions: TransferAccountOptions,
+            allowTransfers: true,
+            tipoMovimento: TipoMovimento.Saida,
+            linhasIniciais: Splits.Where(s => s.SelectedSubcategory is not null || s.SelectedTransferAccount is not null));
 
         var result = await OpenSplitEditorAsync(editor);
         if (result is null)

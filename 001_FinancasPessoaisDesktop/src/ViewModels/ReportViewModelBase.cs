@@ -90,8 +90,8 @@ public abstract partial class ReportViewModelBase : ObservableObject
 /// <summary>Tipo de movimento alvo de um relatório por linha (despesas/receitas).</summary>
 public record ReportTipoOption(string Display, TipoMovimento Tipo)
 {
-    public static readonly ReportTipoOption Despesa = new("Despesas", TipoMovimento.Despesa);
-    public static readonly ReportTipoOption Receita = new("Receitas", TipoMovimento.Receita);
+    public static readonly ReportTipoOption Despesa = new("Despesas", TipoMovimento.Saida);
+    public static readonly ReportTipoOption Receita = new("Receitas", TipoMovimento.Entrada);
 
     /// <summary>
     /// Holds the two options, with Despesa first.

@@ -104,8 +104,8 @@ public partial class TransferEditorViewModel : ObservableObject
     public TransferRequest BuildRequest()
         => new(
             TransferId: TransferId,
-            OrigemId: ContaOrigem!.Id,
-            DestinoId: ContaDestino!.Id,
+            ContaOrigemId: ContaOrigem!.Id,
+            ContaDestinoId: ContaDestino!.Id,
             Valor: Valor,
             Data: DateOnly.FromDateTime(Data.LocalDateTime),
             Descricao: Descricao,

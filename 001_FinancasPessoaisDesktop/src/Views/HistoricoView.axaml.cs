@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
+using FinancasPessoais.Desktop.Reports;
 using FinancasPessoais.Desktop.ViewModels;
 using System.ComponentModel;
 using System.Threading.Tasks;
@@ -68,14 +69,6 @@ void RebuildColumns(HistoricoViewModel vm)
         var top = TopLevel.GetTopLevel(this);
         if (top is null) return null;
 
-        var file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-        {
-            Title = "Exportar histórico",
-            SuggestedFileName = defaultName,
-            DefaultExtension = "csv",
-            FileTypeChoices = new[] { new FilePickerFileType("CSV") { Patterns = new[] { "*.csv" } } }
-        });
-
-        return file?.Path?.LocalPath; // retorna caminho local
+        return await ReportFilePicker.PickSaveAsync(top, defaultName, "csv");
     }
 }

@@ -7,6 +7,7 @@ using Avalonia.VisualTree;
 using FinancasPessoais.Core.Enums;
 using FinancasPessoais.Core.Repositories;
 using FinancasPessoais.Core.Services;
+using FinancasPessoais.Desktop.Reports;
 using FinancasPessoais.Desktop.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -97,14 +98,8 @@ public partial class MovementsView : UserControl
             return;
         }
 
-        var file = await owner.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-        {
-            Title = "Exportar movimentos (CSV)",
-            SuggestedFileName = $"movimentos-{System.DateTime.Today:yyyy-MM-dd}.csv",
-            DefaultExtension = "csv",
-            FileTypeChoices = [new FilePickerFileType("CSV") { Patterns = ["*.csv"] }],
-        });
-        if (file is null)
+        var path = await ReportFilePicker.PickSaveAsync(owner, $"movimentos-{System.DateTime.Today:yyyy-MM-dd}.csv", "csv");
+        if (path is null)
         {
             return;
         }
@@ -115,7 +110,7 @@ public partial class MovementsView : UserControl
         ExportReport report;
         try
         {
-            report = await svc.ExportMovementsAsync(file.Path.LocalPath, movements);
+            report = await svc.ExportMovementsAsync(path, movements);
         }
         catch (System.Exception ex)
         {
@@ -132,6 +127,46 @@ public partial class MovementsView : UserControl
             msg += $"\n{report.MovementosComMultiplosSplits} com vários splits foram exportados como \"(múltiplos splits)\" — a categorização exacta perde-se na exportação.";
         }
         await AlertAsync(msg);
+    }
+
+    private async void OnExportPdf(object? sender, RoutedEventArgs e)
+    {
+        if (TopLevel.GetTopLevel(this) is not Window owner || DataContext is not MovementsViewModel vm)
+        {
+            return;
+        }
+
+        var path = await ReportFilePicker.PickSaveAsync(owner, $"movimentos-{System.DateTime.Today:yyyy-MM-dd}.pdf", "pdf");
+        if (path is null)
+        {
+            return;
+        }
+
+        // A lista tal como está no ecrã, com os filtros aplicados.
+        var pt = System.Globalization.CultureInfo.GetCultureInfo("pt-PT");
+        var table = new ReportTable
+        {
+            Title = "Movimentos",
+            Subtitle = $"{vm.SelectedMes?.Display} · {vm.SelectedConta?.Display} · {vm.SelectedTipo?.Display}",
+            Columns = ["Data", "Conta", "Tipo", "Descrição", "Valor", "Saldo"],
+            Rows = vm.Movements.Select(m => (IReadOnlyList<string>)
+            [
+                m.Data.ToString("dd/MM/yyyy"), m.Account?.Nome ?? string.Empty, m.TipoDisplay, m.Descricao,
+                m.Valor.ToString("N2", pt), m.SaldoAcumulado?.ToString("N2", pt) ?? string.Empty,
+            ]).ToList(),
+            NumericColumns = [4, 5],
+            ColumnWidths = [1f, 1.5f, 1f, 3f, 1f, 1f],
+        };
+        try
+        {
+            ReportExporter.ExportPdf(table, path);
+        }
+        catch (System.Exception ex)
+        {
+            await AlertAsync("Falha na exportação: " + ex.Message);
+            return;
+        }
+        await AlertAsync($"{table.Rows.Count} movimentos exportados para PDF.");
     }
 
     private async void OnTemplate(object? sender, RoutedEventArgs e)
@@ -269,11 +304,11 @@ public partial class MovementsView : UserControl
         }
 
         var subRepo = Program.Services.GetRequiredService<ISubcategoryRepository>();
-        var opcoes = await subRepo.GetOptionsForMovementTypeAsync(TipoMovimento.Despesa);
+        var opcoes = await subRepo.GetOptionsForMovementTypeAsync(TipoMovimento.Saida);
         var designacaoRepo = Program.Services.GetRequiredService<IDesignacaoRepository>();
         var designacoes = await designacaoRepo.GetAllNamesAsync();
         var contaRepo = Program.Services.GetRequiredService<IAccountRepository>();
-        var contas = (await contaRepo.GetAllAsync()).Where(a => a.Ativa && a.Tipo != Core.Enums.TipoConta.Cartao && a.Id != card.Card.AccountId).ToList();
+        var contas = (await contaRepo.GetAllAsync()).Where(a => a.Ativa && a.Tipo != Core.Enums.TipoConta.CartaoCredito && a.Id != card.Card.AccountId).ToList();
 
         var dialog = new RegisterPurchaseDialog(new RegisterPurchaseViewModel(card, opcoes, contas, designacoes));
         var input = await dialog.ShowDialog<PurchaseInput?>(owner);
@@ -283,7 +318,7 @@ public partial class MovementsView : UserControl
         var movement = new Core.Models.Movement
         {
             AccountId = card.Card.AccountId,
-            Tipo = Core.Enums.TipoMovimento.Compra,
+            Tipo = Core.Enums.TipoMovimento.CompraCartao,
             Data = input.Data,
             Valor = input.Valor,
             Descricao = input.Descricao,
@@ -310,14 +345,14 @@ public partial class MovementsView : UserControl
         }
 
         var subRepo = Program.Services.GetRequiredService<ISubcategoryRepository>();
-        var opcoes = await subRepo.GetOptionsForMovementTypeAsync(TipoMovimento.Despesa);
+        var opcoes = await subRepo.GetOptionsForMovementTypeAsync(TipoMovimento.Saida);
         var splitsExisting = existing.Splits.Select(s => new MovementSplitInput(s.SubcategoryId, s.Valor, s.TransferToAccountId)).ToList();
         var designacaoRepo = Program.Services.GetRequiredService<IDesignacaoRepository>();
         var designacoes = await designacaoRepo.GetAllNamesAsync();
         var contaRepo = Program.Services.GetRequiredService<IAccountRepository>();
         var todasContas = await contaRepo.GetAllAsync();
         var refsEmSplits = splitsExisting.Where(s => s.TransferToAccountId is int).Select(s => s.TransferToAccountId!.Value).ToHashSet();
-        var contas = todasContas.Where(a => a.Id != card.Card.AccountId && a.Tipo != Core.Enums.TipoConta.Cartao && (a.Ativa || refsEmSplits.Contains(a.Id))).ToList();
+        var contas = todasContas.Where(a => a.Id != card.Card.AccountId && a.Tipo != Core.Enums.TipoConta.CartaoCredito && (a.Ativa || refsEmSplits.Contains(a.Id))).ToList();
 
         var dialog = new RegisterPurchaseDialog(new RegisterPurchaseViewModel(card, opcoes, contas, designacoes, existing, splitsExisting));
         return await dialog.ShowDialog<PurchaseInput?>(owner);
@@ -344,7 +379,7 @@ public partial class MovementsView : UserControl
         }
 
         var subRepo = Program.Services.GetRequiredService<ISubcategoryRepository>();
-        var opcoes = await subRepo.GetOptionsForMovementTypeAsync(TipoMovimento.Cashback);
+        var opcoes = await subRepo.GetOptionsForMovementTypeAsync(TipoMovimento.Reembolso);
         var designacaoRepo = Program.Services.GetRequiredService<IDesignacaoRepository>();
         var designacoes = await designacaoRepo.GetAllNamesAsync();
 
@@ -385,7 +420,7 @@ public partial class MovementsView : UserControl
         var cartaoNome = card?.ContaNome ?? existing.Account?.Nome ?? string.Empty;
 
         var subRepo = Program.Services.GetRequiredService<ISubcategoryRepository>();
-        var opcoes = await subRepo.GetOptionsForMovementTypeAsync(TipoMovimento.Cashback);
+        var opcoes = await subRepo.GetOptionsForMovementTypeAsync(TipoMovimento.Reembolso);
         var designacaoRepo = Program.Services.GetRequiredService<IDesignacaoRepository>();
         var designacoes = await designacaoRepo.GetAllNamesAsync();
         var subcategoriaId = existing.Splits.FirstOrDefault(s => !s.IsTransfer)?.SubcategoryId;
@@ -416,7 +451,7 @@ public partial class MovementsView : UserControl
         var accountRepo = Program.Services.GetRequiredService<IAccountRepository>();
         var todasContas = await accountRepo.GetAllAsync();
         // Conta para debitar — exclui passivos (dívida não se debita de dívida), cartões e contas inativas.
-        var contas = todasContas.Where(a => !a.Tipo.EhPassivo() && a.Tipo != Core.Enums.TipoConta.Cartao && a.Ativa).ToList();
+        var contas = todasContas.Where(a => !a.Tipo.EhPassivo() && a.Tipo != Core.Enums.TipoConta.CartaoCredito && a.Ativa).ToList();
         if (contas.Count == 0)
         {
             await AlertAsync("Não há nenhuma conta para pagar. Crie/ative uma conta primeiro.");

@@ -42,7 +42,7 @@ internal static class QuickCategoryFlow
     }
 
     private static bool Compativel(TipoCategoria catTipo, TipoMovimento tipo) =>
-        catTipo == TipoCategoria.Ambos || (tipo.EhReceita()
+        catTipo == TipoCategoria.Ambas || (tipo.EhReceita()
             ? catTipo == TipoCategoria.Receita
             : catTipo == TipoCategoria.Despesa);
 }

@@ -13,6 +13,11 @@ public sealed class AppSettings
     /// </summary>
     public string? LastOpenedPath { get; set; }
 
+    /// <summary>Endereço da origem de atualizações (manifest ou documento de releases). Null = não configurada.</summary>
+    public string? UpdateSourceUrl { get; set; }
+
+    public Services.UpdateSourceKind UpdateSourceKind { get; set; }
+
     public const int MaxRecentFiles = 5;
 
     // Most recent first.

@@ -8,6 +8,8 @@ namespace FinancasPessoais.Core.Data;
 /// </summary>
 public sealed partial class RuntimeDbContextFactory : IDbContextFactory<FinancasDbContext>
 {
+    private readonly IDbPathProvider _pathProvider;
+
     public RuntimeDbContextFactory(IDbPathProvider pathProvider)
     {
         _pathProvider = pathProvider;

@@ -1,34 +1,15 @@
 namespace FinancasPessoais.Core.Enums;
 
-public enum TipoMovimento
-{
-    Entrada = 0,   // encaixa em Receita
-    Saida = 1,     // encaixa em Despesa (atalho)
-    CompraCartao,  // Despesa
-    Reembolso      // Receita
-}
-
-public enum TipoConta
-{
-    Corrente = 0,
-    Poupanca,
-    Investimento,
-    PigBank,
-    Carteira,
-    Cartao,
-    Divida
-}
-
 /// <summary>
 /// Extensões de comportamento dos <see cref="TipoConta"/>.
 /// </summary>
 public static class TipoContaExtensions
 {
     /// <summary>
-    /// Contas passivo: <see cref="TipoConta.Cartao"/> e <see cref="TipoConta.Divida"/>.
+    /// Contas passivo: <see cref="TipoConta.CartaoCredito"/>, <see cref="TipoConta.Credito"/> e a legada <see cref="TipoConta.LinhaCredito"/>.
     /// </summary>
     public static bool EhPassivo(this TipoConta tipo) =>
-        tipo is TipoConta.Cartao or TipoConta.Divida;
+        tipo is TipoConta.CartaoCredito or TipoConta.Credito or TipoConta.LinhaCredito;
 }
 
 /// <summary>

@@ -60,7 +60,10 @@ public partial class Movement : BaseEntity
     [NotMapped]
     public string AnexoIndicator => !string.IsNullOrEmpty(AnexoPath) ? "📎" : "";
 
-    [ObservableProperty]
     [NotMapped]
+    public bool IsTransferLeg => TransferLeg != null;
+
+    [ObservableProperty]
+    [property: NotMapped]
     private decimal? _saldoAcumulado;
 }

@@ -28,4 +28,7 @@ public partial class MovementSplit : BaseEntity
 
     [ObservableProperty]
     private decimal _valor;
+
+    /// <summary>Linha de transferência interna (tem conta de destino).</summary>
+    public bool IsTransfer => TransferToAccountId.HasValue;
 }

@@ -178,7 +178,7 @@ public class MovementRepository : IMovementRepository
                 var counter = new Movement
                 {
                     AccountId = destAcc,
-                    Tipo = oppositeIsCredit ? TipoMovimento.Credit : TipoMovimento.Debit,
+                    Tipo = oppositeIsCredit ? TipoMovimento.Saida : TipoMovimento.Entrada,
                     Data = movement.Data,
                     Valor = s.Valor,
                     Descricao = movement.Descricao

@@ -34,8 +34,8 @@ public class TransferRepository : ITransferRepository
         var origem = tipos.FirstOrDefault(t => t.Id == contaOrigemId)?.Tipo.EhPassivo() == true;
         var destino = tipos.FirstOrDefault(t => t.Id == contaDestinoId)?.Tipo.EhPassivo() == true;
 
-        var saida = new Movement { AccountId = contaOrigemId, Tipo = origem ? TipoMovimento.Receita : TipoMovimento.Despesa, Data = data, Valor = valor, Descricao = descricao, Notas = notas };
-        var entrada = new Movement { AccountId = contaDestinoId, Tipo = destino ? TipoMovimento.Despesa : TipoMovimento.Receita, Data = data, Valor = valor, Descricao = descricao, Notas = notas };
+        var saida = new Movement { AccountId = contaOrigemId, Tipo = origem ? TipoMovimento.Entrada : TipoMovimento.Saida, Data = data, Valor = valor, Descricao = descricao, Notas = notas };
+        var entrada = new Movement { AccountId = contaDestinoId, Tipo = destino ? TipoMovimento.Saida : TipoMovimento.Entrada, Data = data, Valor = valor, Descricao = descricao, Notas = notas };
         db.Movements.Add(saida); db.Movements.Add(entrada);
         await db.SaveChangesAsync(ct);
 

@@ -18,7 +18,8 @@ public class BackupService : IBackupService
 
     private const string DbEntryName = "financas.db";
     private const string MetadataEntryName = "metadata.json";
-    private const string AppVersion = "0.1.0";
+    /// <summary>Versão do programa, escrita nos backups e comparada nas atualizações.</summary>
+    public const string AppVersion = "0.1.0";
 
     public BackupService(IDbContextFactory<FinancasDbContext> factory)
     {

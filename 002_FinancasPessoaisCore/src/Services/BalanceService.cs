@@ -42,8 +42,8 @@ public class BalanceService : IBalanceService
             decimal sign = a.Tipo.EhPassivo() ? -1 : 1;
             return new AccountBalance(
                 Account: a,
-                Saldo: sign * (a.SaldoInicial + saldo),
-                DeltaMes: sign * (saldo - saldoInicioMes));
+                SaldoAtual: sign * (a.SaldoInicial + saldo),
+                VariacaoMes: sign * (saldo - saldoInicioMes));
         }).ToList();
 
         var grupos = byAccount.GroupBy(b => b.Account.Tipo)
@@ -71,7 +71,7 @@ public class BalanceService : IBalanceService
             .ToListAsync(ct);
 
         var pendentes = await db.RecurringOccurrences.AsNoTracking()
-            .Where(o => o.Estado == EstadoOcorrencia.Planeada && o.DataPrevista >= today && o.DataPrevista <= fimMes)
+            .Where(o => o.Estado == EstadoOcorrencia.Pendente && o.DataPrevista >= today && o.DataPrevista <= fimMes)
             .Select(o => new
             {
                 AccountId = o.RecurringMovement.AccountId,
@@ -110,9 +110,9 @@ public class BalanceService : IBalanceService
             return new AccountForecast(
                 Account: a,
                 SaldoAtual: saldoInicioMes,
-                SaldoRegressadoNoFimDoMes: saldoInicioMes + entradasPendentes + saidasPendentes,
-                EntradasPendentes: entradasPendentes,
-                SaidasPendentes: saidasPendentes);
+                SaldoFimMes: saldoInicioMes + entradasPendentes + saidasPendentes,
+                EfeitoReceitas: entradasPendentes,
+                EfeitoDespesas: saidasPendentes);
         }).ToList();
 
         var grupos = byAccount.GroupBy(f => f.Account.Tipo)
@@ -154,7 +154,7 @@ public class BalanceService : IBalanceService
 
         var recorrencias = await db.RecurringOccurrences.AsNoTracking()
             .Include(o => o.RecurringMovement).ThenInclude(r => r.Subcategory).ThenInclude(sc => sc.Category)
-            .Where(o => o.Estado == EstadoOcorrencia.Planeada &&
+            .Where(o => o.Estado == EstadoOcorrencia.Pendente &&
                         o.DataPrevista >= today && o.DataPrevista <= fimMes &&
                         o.RecurringMovement.Account!.Tipo != TipoConta.Investimento &&
                         (o.RecurringMovement.Tipo == TipoMovimento.Entrada
@@ -328,7 +328,7 @@ public class BalanceService : IBalanceService
 
     private static decimal Signed(Account a, decimal valor) => a.Tipo.EhPassivo() ? -valor : valor;
 
-    private static decimal SignedDelta(TipoMovimento tipo, decimal valor) => tipo switch
+    internal static decimal SignedDelta(TipoMovimento tipo, decimal valor) => tipo switch
     {
         TipoMovimento.Entrada => valor,
         TipoMovimento.Saida => -valor,

@@ -33,9 +33,9 @@ public class CreditPaymentService : ICreditPaymentService
 
         // 3) quebra da próxima prestação (juro, capital)
         var prox = AmortizationCalculator.Frances(
-            dividaAtual: dividaAtual, taxaAnualPct: credito.TaxaAnual,
-            prazoMeses: credito.PrazoMeses, inicio: data, diaPrestacao: 1);
-        var linha = prox.Linhas[0];
+            capital: dividaAtual, taxaAnualPercent: credito.TaxaAnual,
+            prazoMeses: credito.PrazoMeses, primeiraPrestacao: data);
+        var linha = prox.Tabela[0];
         var juro = linha.Juro;
         var capital = linha.Capital;
         var seloV = Math.Round(juro * credito.ImpostoSeloPercent / 100m, 2);

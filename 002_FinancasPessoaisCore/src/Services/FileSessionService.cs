@@ -72,7 +72,7 @@ public sealed class FileSessionService : IFileSessionService
     {
         using (var ctx = _factory.CreateDbContext())
         {
-            ctx.Database.Migrate();
+            ctx.Database.EnsureCreated();
             if (seedIfEmpty)
                 DefaultData.SeedCategoriesIfEmpty(ctx);
         }

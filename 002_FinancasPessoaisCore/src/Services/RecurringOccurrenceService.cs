@@ -191,13 +191,13 @@ public class RecurringOccurrenceService : IRecurringOccurrenceService
             var saida = new Movement
             {
                 AccountId = rec.AccountId,
-                Tipo = origemP ? TipoMovimento.Receita : TipoMovimento.Despesa,
+                Tipo = origemP ? TipoMovimento.Entrada : TipoMovimento.Saida,
                 Data = data, Valor = rec.Valor, Descricao = rec.Descricao
             };
             var entrada = new Movement
             {
                 AccountId = destinoId,
-                Tipo = destinoP ? TipoMovimento.Despesa : TipoMovimento.Receita,
+                Tipo = destinoP ? TipoMovimento.Saida : TipoMovimento.Entrada,
                 Data = data, Valor = rec.Valor, Descricao = rec.Descricao
             };
             db.Movements.Add(saida);

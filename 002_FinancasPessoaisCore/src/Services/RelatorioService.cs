@@ -1,5 +1,3 @@
-using FinancasPessoais.Core.Domain;
-using FinancasPessoais.Core.Entities;
 using FinancasPessoais.Core.Enums;
 using Microsoft.EntityFrameworkCore;
 

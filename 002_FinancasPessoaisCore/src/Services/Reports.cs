@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using FinancasPessoais.Core.Enums;
-using FinancasPessoais.Core.Infrastructure;
 using FinancasPessoais.Core.Models;
 
 namespace FinancasPessoais.Core.Services;

@@ -1,0 +1,40 @@
+using Avalonia;
+using Avalonia.Headless;
+using FinancasPessoais.Core.Services;
+using FinancasPessoais.Desktop;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestApplication(typeof(FinancasPessoais.Tests.TestHost))]
+
+namespace FinancasPessoais.Tests;
+
+/// <summary>
+/// O contentor do programa (Program.BuildServices) sobre uma pasta de dados temporária; cada teste
+/// abre um ficheiro novo como o menu Ficheiro › Novo faz.
+/// </summary>
+public static class TestHost
+{
+    static TestHost()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "fp-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        Program.Services = Program.BuildServices();
+    }
+
+    public static string Root { get; }
+
+    public static T Get<T>() where T : notnull => Program.Services.GetRequiredService<T>();
+
+    /// <summary>Cria e abre um ficheiro de dados novo (categorias por omissão, sem contas).</summary>
+    public static string NewDatabase()
+    {
+        var path = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".db");
+        Get<IFileSessionService>().NewDatabase(path);
+        return path;
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
