@@ -37,8 +37,8 @@ public partial class HistoricoViewModel : ObservableObject
     public ObservableCollection<HistoricoRow> Linhas { get; } = new();
 
     [ObservableProperty] private ISeries[] _series = [];
-    [ObservableProperty] private Axis[] _xAxes = [];
-    [ObservableProperty] private Axis[] _yAxes = [];
+    [ObservableProperty] private Axis[] _xAxes = [new Axis()];
+    [ObservableProperty] private Axis[] _yAxes = [new Axis()];
 
     /// <summary>Diálogo "Guardar como…" da view (recebe o nome sugerido).</summary>
     public Func<string, Task<string?>>? PickSaveFileAsync { get; set; }

@@ -49,8 +49,8 @@ public partial class PatrimonioViewModel : ObservableObject
 
     /// <summary>Gráfico em linha com Ativos / Passivos / Líquido por mês.</summary>
     [ObservableProperty] private ISeries[] _series = System.Array.Empty<ISeries>();
-    [ObservableProperty] private Axis[] _xAxes = System.Array.Empty<Axis>();
-    [ObservableProperty] private Axis[] _yAxes = System.Array.Empty<Axis>();
+    [ObservableProperty] private Axis[] _xAxes = [new Axis()];
+    [ObservableProperty] private Axis[] _yAxes = [new Axis()];
 
     [RelayCommand]
     public async Task LoadAsync()
