@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia;
 using Avalonia.Headless;
 using FinancasPessoais.Core.Services;
@@ -20,6 +21,8 @@ public static class TestHost
         Root = Path.Combine(Path.GetTempPath(), "fp-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        // Como o Program.Main: as vistas formatam e voltam a ler datas e valores em pt-PT.
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo("pt-PT");
         Program.Services = Program.BuildServices();
     }
 

@@ -43,7 +43,7 @@ void RebuildColumns(HistoricoViewModel vm)
 
     HistoricoGrid.Columns.Add(new DataGridTextColumn {
         Header = "Fim do mês",
-        Binding = new Avalonia.Data.Binding("FimMes") { StringFormat = "MMM yyyy" },
+        Binding = new Avalonia.Data.Binding("FimMes") { StringFormat = "MMM yyyy", Mode = Avalonia.Data.BindingMode.OneWay },
         Width = new DataGridLength(120)
     });
 

@@ -46,8 +46,15 @@ public partial class MainWindow : Window
             Tabs.SelectedItem = MovimentosTab;
         };
 
+        var agenda = s.GetRequiredService<AgendaViewModel>();
+        // Cada alteração na Agenda (confirmar, adiar, saltar, editar) acaba a recarregá-la: o badge dos alertas é recontado.
+        agenda.PropertyChanged += async (_, e) =>
+        {
+            if (e.PropertyName == nameof(AgendaViewModel.UltimaAtualizacao)) await RefreshStatusAsync();
+        };
+
         // Sempre que o separador é mostrado, os dados são relidos; os relatórios só preparam as listas uma vez.
-        Add(InicioTab, AgendaView, s.GetRequiredService<AgendaViewModel>(), vm => vm.LoadAsync());
+        Add(InicioTab, AgendaView, agenda, vm => vm.LoadAsync());
         Add(SituacaoTab, SituacaoView, situacao, vm => vm.LoadAsync());
         Add(MovimentosTab, MovementsView, _movements, LoadMovementsAsync);
         Add(ContasTab, AccountsView, s.GetRequiredService<AccountsViewModel>(), vm => vm.LoadAsync());
