@@ -27,7 +27,11 @@ public class MovementRepository : IMovementRepository
             if (filter.DesdeData is { } desde) q = q.Where(m => m.Data >= desde);
             if (filter.AteData is { } ate) q = q.Where(m => m.Data <= ate);
             if (filter.AccountId is { } accId) q = q.Where(m => m.AccountId == accId);
-            if (filter.Tipo is { } tipo) q = q.Where(m => m.Tipo == tipo);
+            if (filter.Tipo is { } tipo)
+            {
+                var tipos = Enum.GetValues<TipoMovimento>().Where(t => t.Corresponde(tipo)).ToList();
+                q = q.Where(m => tipos.Contains(m.Tipo));
+            }
             if (!string.IsNullOrWhiteSpace(filter.Pesquisa))
             {
                 var p = filter.Pesquisa.Trim();

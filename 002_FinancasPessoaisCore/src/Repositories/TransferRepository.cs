@@ -73,6 +73,12 @@ public class TransferRepository : ITransferRepository
         var entrada = await db.Movements.FindAsync(new object[] { transfer.MovementInId }, ct);
         if (saida == null || entrada == null) throw new InvalidOperationException("Pernas da transferência não encontradas.");
 
+        // Como em CreateAsync: o tipo de cada perna segue a conta (passivo ou ativo) onde agora está.
+        var tipos = await db.Accounts.AsNoTracking()
+            .Where(a => a.Id == contaOrigemId || a.Id == contaDestinoId)
+            .Select(a => new { a.Id, a.Tipo }).ToListAsync(ct);
+        saida.Tipo = tipos.FirstOrDefault(t => t.Id == contaOrigemId)?.Tipo.EhPassivo() == true ? TipoMovimento.Entrada : TipoMovimento.Saida;
+        entrada.Tipo = tipos.FirstOrDefault(t => t.Id == contaDestinoId)?.Tipo.EhPassivo() == true ? TipoMovimento.Saida : TipoMovimento.Entrada;
         saida.AccountId = contaOrigemId;
         saida.Valor = valor; saida.Data = data; saida.Descricao = descricao; saida.Notas = notas;
         entrada.AccountId = contaDestinoId;
