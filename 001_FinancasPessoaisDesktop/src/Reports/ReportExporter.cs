@@ -41,6 +41,8 @@ public static class ReportExporter
             gfx?.Dispose();
             page = doc.AddPage();
             page.Size = PdfSharpCore.PageSize.A4;
+            // Tabelas largas (uma coluna por mês) em paisagem, para os números caberem.
+            if (table.Columns.Count > 6) page.Orientation = PdfSharpCore.PageOrientation.Landscape;
             gfx = XGraphics.FromPdfPage(page);
             y = margem;
         }

@@ -38,8 +38,8 @@ public partial class IncomeExpenseReportViewModel : ReportViewModelBase
     [ObservableProperty] private decimal _totalLiquido;
 
     [ObservableProperty] private ISeries[] _series = [];
-    [ObservableProperty] private Axis[] _xAxes = [];
-    [ObservableProperty] private Axis[] _yAxes = [];
+    [ObservableProperty] private Axis[] _xAxes = [new Axis()];
+    [ObservableProperty] private Axis[] _yAxes = [new Axis()];
 
     private DateOnly _lastDe;
     private DateOnly _lastAte;

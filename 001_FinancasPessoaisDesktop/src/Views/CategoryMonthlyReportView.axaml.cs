@@ -37,7 +37,7 @@ public partial class CategoryMonthlyReportView : UserControl
         {
             Header = "Categoria",
             Binding = new Avalonia.Data.Binding("Categoria"),
-            Width = new DataGridLength(1, DataGridLengthUnitType.Star),
+            Width = DataGridLength.Auto,
         });
         for (int i = 0; i < vm.Meses.Count; i++)
         {
