@@ -33,8 +33,9 @@ public class CoreDataTests
             var conta = new Account { Nome = "Crédito casa", Tipo = TipoConta.Credito };
             var credito = new CreditFacility { Account = conta, PrazoMeses = 10 };
             var mov = new Movement { Account = conta, Valor = 10, Descricao = "Prestação" };
-            var rec = new RecurringMovement { Account = conta, Descricao = "Renda", Valor = 5 };
-            db.AddRange(conta, credito, mov, rec);
+            var banco = new Account { Nome = "Banco" };
+            var rec = new RecurringMovement { Account = banco, ContaDestino = conta, Descricao = "Amortização", Valor = 5 };
+            db.AddRange(conta, banco, credito, mov, rec);
             db.SaveChanges();
             db.CreditPayments.Add(new CreditPayment { CreditFacilityId = credito.Id, MovementId = mov.Id });
             db.RecurringOccurrences.Add(new RecurringOccurrence { RecurringMovement = rec, Movement = mov, Estado = EstadoOcorrencia.Confirmado });
@@ -57,8 +58,8 @@ public class CoreDataTests
             Assert.Empty(db.CreditPayments);
         }
 
-        // Apagar a conta apaga os seus movimentos recorrentes.
-        await TestHost.Get<IAccountRepository>().DeleteAsync(Db().Accounts.Single().Id);
+        // Apagar a conta apaga os movimentos recorrentes que a têm como destino.
+        await TestHost.Get<IAccountRepository>().DeleteAsync(Db().Accounts.Single(a => a.Nome == "Crédito casa").Id);
         using (var db = Db())
             Assert.Empty(db.RecurringMovements);
     }

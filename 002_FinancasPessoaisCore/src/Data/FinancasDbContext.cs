@@ -47,7 +47,8 @@ public class FinancasDbContext : DbContext
             .HasForeignKey(s => s.CategoryId).OnDelete(DeleteBehavior.Cascade);
 
         b.Entity<RecurringMovement>().HasOne(r => r.Account).WithMany().HasForeignKey(r => r.AccountId);
-        b.Entity<RecurringMovement>().HasOne(r => r.ContaDestino).WithMany().HasForeignKey(r => r.ContaDestinoId);
+        b.Entity<RecurringMovement>().HasOne(r => r.ContaDestino).WithMany()
+            .HasForeignKey(r => r.ContaDestinoId).OnDelete(DeleteBehavior.Cascade);
         b.Entity<RecurringMovement>().HasOne(r => r.Category).WithMany()
             .HasForeignKey(r => r.CategoryId).OnDelete(DeleteBehavior.SetNull);
         b.Entity<RecurringMovement>().HasOne(r => r.Subcategory).WithMany()
