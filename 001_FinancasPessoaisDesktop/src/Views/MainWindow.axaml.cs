@@ -163,11 +163,13 @@ public partial class MainWindow : Window
     {
         var items = _session.RecentFiles.Select(path =>
         {
-            var item = new MenuItem { Header = path };
+            var item = new MenuItem { Header = path.Replace("_", "__") }; // "_" marcaria uma tecla de acesso
             item.Click += async (_, _) => await OpenFileAsync(path);
             return item;
         }).ToList();
-        RecentMenu.ItemsSource = items.Count > 0 ? items : [new MenuItem { Header = "(nenhum)", IsEnabled = false }];
+        RecentMenu.Items.Clear();
+        foreach (var item in items.Count > 0 ? items : [new MenuItem { Header = "(nenhum)", IsEnabled = false }])
+            RecentMenu.Items.Add(item);
     }
 
     private async void OnBackupClick(object? sender, RoutedEventArgs e) =>
@@ -207,6 +209,7 @@ public partial class MainWindow : Window
     {
         if (_podeFechar) return;
         e.Cancel = true;
+        await _backup.RefreshStatusAsync(); // IsDirty atual: sem ele, um backup cancelado fecharia na mesma
 
         var meta = await Program.Services.GetRequiredService<ISyncMetadataService>().GetAsync();
         if (meta.DirtyFlag)
@@ -246,7 +249,15 @@ public partial class MainWindow : Window
 
         var installer = await new UpdateDialog(updates, info).ShowDialog<string?>(this);
         if (installer is null) return;
-        Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true });
+        try
+        {
+            Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true });
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            await AlertAsync("Não foi possível iniciar o instalador: " + ex.Message);
+            return;
+        }
         Close();
     }
 
