@@ -2,6 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
 using Avalonia.Threading;
+using FinancasPessoais.Core.Models;
+using FinancasPessoais.Core.Repositories;
 using FinancasPessoais.Desktop.Views;
 
 namespace FinancasPessoais.Tests;
@@ -49,6 +51,16 @@ public class MainWindowTests
 
         Logger.Sink = null;
         Assert.Empty(erros.Messages);
-        Assert.Contains("Backup: nunca", window.FindControl<TextBlock>("BackupStatusText")!.Text);
+        var estado = window.FindControl<TextBlock>("BackupStatusText")!;
+        Assert.Equal("Backup: nunca", estado.Text);
+
+        // Uma gravação de dados chega à linha de estado sem mudar de separador.
+        await TestHost.Get<IAccountRepository>().AddAsync(new Account { Nome = "Banco" });
+        for (int n = 0; n < 20 && !estado.Text!.Contains("alterações por gravar"); n++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+        Assert.Equal("Backup: nunca · alterações por gravar", estado.Text);
     }
 }

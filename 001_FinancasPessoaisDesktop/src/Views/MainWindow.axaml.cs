@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using FinancasPessoais.Core.Data;
 using FinancasPessoais.Core.Services;
 using FinancasPessoais.Desktop.Reports;
 using FinancasPessoais.Desktop.ViewModels;
@@ -46,15 +48,8 @@ public partial class MainWindow : Window
             Tabs.SelectedItem = MovimentosTab;
         };
 
-        var agenda = s.GetRequiredService<AgendaViewModel>();
-        // Cada alteração na Agenda (confirmar, adiar, saltar, editar) acaba a recarregá-la: o badge dos alertas é recontado.
-        agenda.PropertyChanged += async (_, e) =>
-        {
-            if (e.PropertyName == nameof(AgendaViewModel.UltimaAtualizacao)) await RefreshStatusAsync();
-        };
-
         // Sempre que o separador é mostrado, os dados são relidos; os relatórios só preparam as listas uma vez.
-        Add(InicioTab, AgendaView, agenda, vm => vm.LoadAsync());
+        Add(InicioTab, AgendaView, s.GetRequiredService<AgendaViewModel>(), vm => vm.LoadAsync());
         Add(SituacaoTab, SituacaoView, situacao, vm => vm.LoadAsync());
         Add(MovimentosTab, MovementsView, _movements, LoadMovementsAsync);
         Add(ContasTab, AccountsView, s.GetRequiredService<AccountsViewModel>(), vm => vm.LoadAsync());
@@ -77,8 +72,9 @@ public partial class MainWindow : Window
             if (e.Source == Tabs) await ShowCurrentAsync();
         };
         Opened += async (_, _) => await ShowCurrentAsync();
-        // Ao voltar de um diálogo (gravar, confirmar, apagar…) o estado do ficheiro e os alertas podem ter mudado.
-        Activated += async (_, _) => await RefreshStatusAsync();
+        // Cada gravação de dados muda o estado do ficheiro e pode mudar os alertas.
+        FinancasDbContext.DadosAlterados += OnDadosAlterados;
+        Closed += (_, _) => FinancasDbContext.DadosAlterados -= OnDadosAlterados;
         Closing += OnClosing;
         UpdateTitle();
     }
@@ -116,6 +112,8 @@ public partial class MainWindow : Window
             await AlertAsync("Falha a carregar os dados: " + ex.Message);
         }
     }
+
+    private void OnDadosAlterados() => Dispatcher.UIThread.Post(async () => await RefreshStatusAsync());
 
     private async Task RefreshStatusAsync()
     {

@@ -61,26 +61,33 @@ public class FinancasDbContext : DbContext
         b.Entity<SyncMetadata>().Property(s => s.Id).ValueGeneratedNever();
     }
 
+    /// <summary>Gravaram-se alterações de dados (o ficheiro ficou com alterações por gravar num backup).</summary>
+    public static event Action? DadosAlterados;
+
     public override int SaveChanges(bool acceptAllChangesOnSuccess)
     {
-        MarcarAlteracoes();
-        return base.SaveChanges(acceptAllChangesOnSuccess);
+        var alterou = MarcarAlteracoes();
+        var n = base.SaveChanges(acceptAllChangesOnSuccess);
+        if (alterou) DadosAlterados?.Invoke();
+        return n;
     }
 
-    public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
+    public override async Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
     {
-        MarcarAlteracoes();
-        return base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+        var alterou = MarcarAlteracoes();
+        var n = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+        if (alterou) DadosAlterados?.Invoke();
+        return n;
     }
 
     /// <summary>Carimba as entidades alteradas e marca o ficheiro como tendo alterações por gravar.</summary>
-    private void MarcarAlteracoes()
+    private bool MarcarAlteracoes()
     {
         var alteradas = ChangeTracker.Entries()
             .Where(e => e.Entity is not SyncMetadata
                         && e.State is EntityState.Added or EntityState.Modified or EntityState.Deleted)
             .ToList();
-        if (alteradas.Count == 0) return;
+        if (alteradas.Count == 0) return false;
 
         foreach (var entry in alteradas)
         {
@@ -91,5 +98,6 @@ public class FinancasDbContext : DbContext
         // Sem a linha de metadados (ficheiro acabado de criar e semeado) não há nada a marcar.
         var sync = SyncMetadatas.Local.FirstOrDefault() ?? SyncMetadatas.Find(1);
         if (sync is not null) sync.DirtyFlag = true;
+        return true;
     }
 }
