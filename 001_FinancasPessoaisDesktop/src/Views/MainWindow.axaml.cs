@@ -215,11 +215,9 @@ public partial class MainWindow : Window
         if (_podeFechar) return;
         e.Cancel = true;
         await _backup.RefreshStatusAsync(); // IsDirty atual: sem ele, um backup cancelado fecharia na mesma
-
-        var meta = await Program.Services.GetRequiredService<ISyncMetadataService>().GetAsync();
-        if (meta.DirtyFlag)
+        if (_backup.IsDirty)
         {
-            var choice = await new UnsavedChangesDialog(meta.LastSyncAt).ShowDialog<UnsavedChangesChoice>(this);
+            var choice = await new UnsavedChangesDialog(_backup.LastBackupAt).ShowDialog<UnsavedChangesChoice>(this);
             if (choice == UnsavedChangesChoice.Cancel) return;
             if (choice == UnsavedChangesChoice.Backup)
             {
