@@ -56,11 +56,7 @@ public class MainWindowTests
 
         // Uma gravação de dados chega à linha de estado sem mudar de separador.
         await TestHost.Get<IAccountRepository>().AddAsync(new Account { Nome = "Banco" });
-        for (int n = 0; n < 20 && !estado.Text!.Contains("alterações por gravar"); n++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
+        await TestHost.Until(() => estado.Text == "Backup: nunca · alterações por gravar");
         Assert.Equal("Backup: nunca · alterações por gravar", estado.Text);
     }
 }

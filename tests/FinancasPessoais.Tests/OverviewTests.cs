@@ -55,16 +55,6 @@ public class OverviewTests
             DiaMes = data.Day, DataInicio = data, AvisoDiasAntes = aviso, Estado = EstadoRecorrencia.Ativo,
         });
 
-    private static async Task Until(Func<bool> condicao)
-    {
-        for (var i = 0; i < 250 && !condicao(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-        Assert.True(condicao());
-    }
-
     [Fact]
     public async Task J01_SituacaoAtual_GroupsWithLiabilitiesNegative_TotalAndMonthChange()
     {
@@ -91,7 +81,7 @@ public class OverviewTests
 
         TestHost.Get<SituacaoAtualViewModel>().RequestOpenAccount(d.Visa.Id);
 
-        await Until(() => movements.SelectedConta?.Id == d.Visa.Id && movements.Movements.Count == 1);
+        await TestHost.Until(() => movements.SelectedConta?.Id == d.Visa.Id && movements.Movements.Count == 1);
         Assert.Same(window.FindControl<TabItem>("MovimentosTab"), tabs.SelectedItem);
         Assert.Equal(d.Visa.Id, movements.Movements[0].AccountId);
     }
@@ -183,14 +173,14 @@ public class OverviewTests
         var window = new MainWindow();
         window.Show();
         var badge = window.FindControl<TextBlock>("AlertsBadgeText")!;
-        await Until(() => badge.Text == "⚠ 1 alerta");
+        await TestHost.Until(() => badge.Text == "⚠ 1 alerta");
         await Task.Delay(300);
         Dispatcher.UIThread.RunJobs();      // o arranque acabou de contar
 
         var agenda = TestHost.Get<AgendaViewModel>();
         await agenda.ConfirmCommand.ExecuteAsync(agenda.Ocorrencias.First(o => o.DataPrevista == Hoje));
 
-        await Until(() => badge.Text == "⚠ 0 alertas");
+        await TestHost.Until(() => badge.Text == "⚠ 0 alertas");
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using FinancasPessoais.Core.Services;
 using FinancasPessoais.Desktop;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,6 +37,17 @@ public static class TestHost
         var path = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".db");
         Get<IFileSessionService>().NewDatabase(path);
         return path;
+    }
+
+    /// <summary>Corre o dispatcher da janela até a condição se verificar (ou desiste e falha).</summary>
+    public static async Task Until(Func<bool> condicao)
+    {
+        for (var i = 0; i < 250 && !condicao(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Assert.True(condicao());
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
