@@ -129,20 +129,7 @@ public class BalanceService : IBalanceService
         var inicioMes = new DateOnly(today.Year, today.Month, 1);
         var fimMes = inicioMes.AddMonths(1).AddDays(-1);
 
-        // Contas de estrutura geridas: não contam nem como rendimento nem como gasto.
-        var transfers = await db.Transfers.AsNoTracking()
-            .Select(t => new { t.MovementOutId, t.MovementInId }).ToListAsync(ct);
-        var estruturaIds = new HashSet<int>();
-        foreach (var t in transfers)
-        {
-            estruturaIds.Add(t.MovementOutId);
-            estruturaIds.Add(t.MovementInId);
-        }
-
-        var splitIds = await db.MovementSplits.AsNoTracking()
-            .Where(s => s.CounterpartMovementId != null)
-            .Select(s => s.CounterpartMovementId!.Value).ToListAsync(ct);
-        estruturaIds.UnionWith(splitIds);
+        var estruturaIds = await EstruturaIdsAsync(db, ct);
 
         var movs = await db.Movements.AsNoTracking()
             .Include(m => m.Splits).ThenInclude(s => s.Subcategory).ThenInclude(sc => sc.Category)
@@ -211,6 +198,28 @@ public class BalanceService : IBalanceService
             totalReceitaLancada, totalReceitaRecorrente,
             totalDespesaLancada, totalDespesaRecorrente,
             inicioMes, fimMes);
+    }
+
+    /// <summary>
+    /// Pernas de transferências e contrapartidas de linhas de transferência (também usado pelos relatórios).
+    /// </summary>
+    internal static async Task<HashSet<int>> EstruturaIdsAsync(FinancasDbContext db, CancellationToken ct)
+    {
+        // Contas de estrutura geridas: não contam nem como rendimento nem como gasto.
+        var transfers = await db.Transfers.AsNoTracking()
+            .Select(t => new { t.MovementOutId, t.MovementInId }).ToListAsync(ct);
+        var estruturaIds = new HashSet<int>();
+        foreach (var t in transfers)
+        {
+            estruturaIds.Add(t.MovementOutId);
+            estruturaIds.Add(t.MovementInId);
+        }
+
+        var splitIds = await db.MovementSplits.AsNoTracking()
+            .Where(s => s.CounterpartMovementId != null)
+            .Select(s => s.CounterpartMovementId!.Value).ToListAsync(ct);
+        estruturaIds.UnionWith(splitIds);
+        return estruturaIds;
     }
 
     private static List<CategoriaResumo> BuildResumo(

@@ -128,12 +128,7 @@ public class ReportService : IReportService
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
 
-        var transfers = await db.Transfers.AsNoTracking()
-            .Select(t => new { t.MovementOutId, t.MovementInId }).ToListAsync(ct);
-        var estruturaIds = transfers.SelectMany(t => new[] { t.MovementOutId, t.MovementInId }).ToHashSet();
-        estruturaIds.UnionWith(await db.MovementSplits.AsNoTracking()
-            .Where(s => s.CounterpartMovementId != null)
-            .Select(s => s.CounterpartMovementId!.Value).ToListAsync(ct));
+        var estruturaIds = await BalanceService.EstruturaIdsAsync(db, ct);
 
         var movs = await db.Movements.AsNoTracking()
             .Include(m => m.Account)
