@@ -132,6 +132,12 @@ public class MovementsTests
             };
             await ed.DividirCommand.ExecuteAsync(null);
             Assert.True(ed.IsValid && ed.IsDividido);
+            var avisos = new List<string?>();
+            ed.PropertyChanged += (_, e) => avisos.Add(e.PropertyName);
+            ed.Valor = 90;
+            Assert.True(ed.SplitsDesalinhados && avisos.Contains(nameof(ed.SplitsDesalinhados)));
+            ed.Valor = 95;
+            Assert.False(ed.SplitsDesalinhados);
             return ed.ApplyToModel();
         };
         await vm.NewCommand.ExecuteAsync(TipoMovimento.Saida);
@@ -221,6 +227,19 @@ public class MovementsTests
         await vmB.DeleteCommand.ExecuteAsync(null);
         Assert.Empty(vmB.Movements);
         Assert.Empty((await EcraAsync()).Movements);
+
+        await AddAsync(a, TipoMovimento.Saida, 10, "Livraria");
+        vm = await EcraAsync(a.Id);
+        vm.Selected = vm.Movements.Single();
+        vm.OpenEditorAsync = async ed =>
+        {
+            await ed.LoadAsync();
+            (ed.SelectedAccount, ed.Valor) = (ed.Accounts.Single(c => c.Id == b.Id), 15);
+            return ed.ApplyToModel();
+        };
+        await vm.EditCommand.ExecuteAsync(null);
+        Assert.Empty(vm.Movements);
+        Assert.Equal(185, (await EcraAsync(b.Id)).Movements.Single().SaldoAcumulado);
     }
 
     [Fact]

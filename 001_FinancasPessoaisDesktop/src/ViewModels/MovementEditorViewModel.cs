@@ -134,7 +134,7 @@ public partial class MovementEditorViewModel : ObservableObject
     /// <summary>
     /// The split sum is compared against Valor, so the balance and summary must refresh with it.
     /// </summary>
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsValid))] [NotifyPropertyChangedFor(nameof(SplitsBalanceOk))] [NotifyPropertyChangedFor(nameof(SplitsSummary))] private decimal _valor;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsValid))] [NotifyPropertyChangedFor(nameof(SplitsBalanceOk))] [NotifyPropertyChangedFor(nameof(SplitsSummary))] [NotifyPropertyChangedFor(nameof(SplitsDesalinhados))] private decimal _valor;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsValid))] private string _descricao = string.Empty;
     [ObservableProperty] private string? _notas;
     public bool IsNew { get; }
@@ -410,6 +410,8 @@ public partial class MovementEditorViewModel : ObservableObject
         // Assumes an account is selected, which IsValid guarantees, so call this only when IsValid
         // is true.
         _movement.AccountId = SelectedAccount!.Id;
+        // The Account loaded with an edited movement would otherwise win over the new id on saving.
+        _movement.Account = null!;
         _movement.Tipo = Tipo;
         _movement.Data = DateOnly.FromDateTime(Data.LocalDateTime);
         _movement.Valor = Valor;

@@ -109,8 +109,11 @@ public class BackupService : IBackupService
         await using var metaStream = metaEntry.Open();
         using var reader = new StreamReader(metaStream, Encoding.UTF8);
         var json = await reader.ReadToEndAsync(ct);
-        var metadata = JsonSerializer.Deserialize<BackupMetadata>(json)
-            ?? throw new InvalidDataException("Backup inválido: metadata.json corrompido");
+        BackupMetadata? metadata;
+        try { metadata = JsonSerializer.Deserialize<BackupMetadata>(json); }
+        catch (JsonException) { metadata = null; }
+        if (metadata is null)
+            throw new InvalidDataException("Backup inválido: metadata.json corrompido");
 
         var info = new FileInfo(sourcePath);
         return new BackupInfo(sourcePath, metadata, info.Length);
