@@ -432,6 +432,23 @@ public class AgendaCreditsCardsTests
     }
 
     [Fact]
+    public async Task Generation_KeepsTheCalendar_OnThe31st_AndAfterAPostpone()
+    {
+        await SeedAsync();
+        var inicio = new DateOnly(Hoje.Year + 1, 1, 31);
+        await AddRecurringAsync("Renda", TipoMovimento.Saida, 1m, inicio);
+        var service = TestHost.Get<IRecurringOccurrenceService>();
+        await service.GenerateUpcomingAsync(inicio.AddMonths(3));
+        var ultima = (await OccurrencesAsync()).Last();
+        Assert.Equal(PostponeResult.Sucesso, await service.PostponeAsync(ultima.Id, ultima.DataPrevista.AddDays(5)));
+        await service.GenerateUpcomingAsync(inicio.AddMonths(5));
+
+        var y = inicio.Year;
+        Assert.Equal([inicio, new DateOnly(y, 2, DateTime.DaysInMonth(y, 2)), new DateOnly(y, 3, 31), new DateOnly(y, 5, 5),
+            new DateOnly(y, 5, 31), new DateOnly(y, 6, 30)], (await OccurrencesAsync()).Select(o => o.DataPrevista));
+    }
+
+    [Fact]
     public void Amortization_FrenchRows_PayOffTheCapital()
     {
         var inicio = new DateOnly(2026, 1, 31);

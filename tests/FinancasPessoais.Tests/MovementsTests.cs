@@ -426,14 +426,20 @@ public class MovementsTests
     public async Task J27_J28_ExportFilteredListToCsvAndPdf()
     {
         var (a, b, _) = await SeedAsync();
-        await AddAsync(a, TipoMovimento.Saida, 100, "Supermercado");
+        await AddAsync(a, TipoMovimento.Saida, 100, "Supermercado", null, new MovementSplitInput((await SubAsync("Supermercado")).Id, 100));
         await AddAsync(a, TipoMovimento.Entrada, 1500, "Ordenado");
         await AddAsync(b, TipoMovimento.Saida, 7, "Outra conta");
         var vm = await EcraAsync(a.Id, v => v.SelectedTipo = TipoOption.Saida);
 
         var csv = Path.Combine(TestHost.Root, Guid.NewGuid() + ".csv");
         Assert.Equal(1, (await TestHost.Get<IImportExportService>().ExportMovementsAsync(csv, vm.Movements.ToList())).Exported);
-        Assert.Equal($"{Hoje:yyyy-MM-dd};Banco A;Saída;100,00;900,00;Supermercado;;", (await File.ReadAllLinesAsync(csv))[1]);
+        Assert.Equal($"{Hoje:yyyy-MM-dd};Banco A;Saída;100,00;900,00;Supermercado;Alimentação > Supermercado;", (await File.ReadAllLinesAsync(csv))[1]);
+
+        // O ficheiro exportado volta a entrar pela importação (J25), com a coluna Saldo saltada.
+        var r = await TestHost.Get<IImportExportService>().ImportMovementsAsync(csv, null);
+        Assert.Equal((1, 0, 0), (r.Imported, r.Skipped, r.Errors.Count));
+        var copia = (await EcraAsync(a.Id, v => v.SelectedTipo = TipoOption.Saida)).Movements.Single(m => m.Id != vm.Movements[0].Id);
+        Assert.Equal(("Supermercado", 100m, "Supermercado"), (copia.Descricao, copia.Valor, copia.Splits.Single().Subcategory!.Nome));
 
         var pdf = Path.Combine(TestHost.Root, Guid.NewGuid() + ".pdf");
         ReportExporter.ExportPdf(new ReportTable

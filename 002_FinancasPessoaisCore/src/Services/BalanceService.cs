@@ -258,6 +258,8 @@ public class BalanceService : IBalanceService
         var primeiro = movements.Count > 0 ? movements[0].Data : inicioMes;
         var meses0 = new DateOnly(primeiro.Year, primeiro.Month, 1);
         if (meses0 > inicioMes) meses0 = inicioMes;
+        // Só os últimos 'meses' meses; o primeiro fim de mês mostrado já soma os movimentos anteriores.
+        if (meses0 < inicioMes.AddMonths(1 - meses)) meses0 = inicioMes.AddMonths(1 - meses);
 
         var ends = new List<DateOnly>();
         for (var cur = meses0; cur <= inicioMes; cur = cur.AddMonths(1))

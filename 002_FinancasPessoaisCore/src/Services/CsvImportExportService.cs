@@ -197,7 +197,14 @@ public class CsvImportExportService : IImportExportService
         if (IsExcel(path))
             return ReadExcelRows(path);
         var lines = await File.ReadAllLinesAsync(path, ct);
-        return lines.Select(ParseCsvLine).ToList();
+        // Um campo entre aspas pode ter quebras de linha (notas exportadas): a linha continua até as aspas fecharem.
+        var registos = new List<string>();
+        foreach (var line in lines)
+        {
+            if (registos.Count > 0 && registos[^1].Count(c => c == '"') % 2 == 1) registos[^1] += "\n" + line;
+            else registos.Add(line);
+        }
+        return registos.Select(ParseCsvLine).ToList();
     }
 
     /// <summary>
@@ -265,7 +272,7 @@ public class CsvImportExportService : IImportExportService
     private static bool IsHeader(string[] row, int index)
         => index == 0 && row.Length > 0 && row[0].StartsWith("Data", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Posição de cada campo segundo o ficheiro: com ou sem coluna "Conta".</summary>
+    /// <summary>Posição de cada campo segundo o ficheiro: com ou sem coluna "Conta" e "Saldo" (a da exportação).</summary>
     private static CsvLayout DetectLayout(List<string[]> rows)
     {
         if (rows.Count == 0 || !IsHeader(rows[0], 0))
@@ -273,7 +280,8 @@ public class CsvImportExportService : IImportExportService
         // O modelo Excel marca colunas obrigatórias com asterisco no header
         var cols = rows[0].Select(c => c.Trim().TrimEnd('*'))
                           .ToArray();
-        return new CsvLayout(cols.Any(c => c.Equals("Conta", StringComparison.OrdinalIgnoreCase)));
+        return new CsvLayout(cols.Any(c => c.Equals("Conta", StringComparison.OrdinalIgnoreCase)),
+            cols.Any(c => c.Equals("Saldo", StringComparison.OrdinalIgnoreCase)));
     }
 
     public async Task<ImportReport> ImportMovementsAsync(
@@ -338,7 +346,8 @@ public class CsvImportExportService : IImportExportService
                 accountId = defaultAccountId!.Value;
             }
 
-            if (!Enum.TryParse<TipoMovimento>(cols[layout.Tipo].Trim(), ignoreCase: true, out var tipo)
+            // A exportação escreve "Saída", com acento.
+            if (!Enum.TryParse<TipoMovimento>(cols[layout.Tipo].Trim().Replace('í', 'i'), ignoreCase: true, out var tipo)
                 || tipo is not (TipoMovimento.Entrada or TipoMovimento.Saida))
             {
                 skipped++;
@@ -440,16 +449,18 @@ public class CsvImportExportService : IImportExportService
     }
 
     /// <summary>Posição das colunas no ficheiro importado: com "Conta" (Data, Conta, Tipo, Valor,
-    /// Descricao, Categorizacao, Notas) ou sem "Conta" (a conta de destino vem de fora).</summary>
-    private sealed record CsvLayout(bool HasConta)
+    /// Descricao, Categorizacao, Notas) ou sem "Conta" (a conta de destino vem de fora); a coluna
+    /// "Saldo" da exportação, depois de Valor, é saltada.</summary>
+    private sealed record CsvLayout(bool HasConta, bool HasSaldo = false)
     {
+        private int Saldo => HasSaldo ? 1 : 0;
         public int Data => 0;
         public int Conta => 1; // só existe se HasConta
         public int Tipo => HasConta ? 2 : 1;
         public int Valor => HasConta ? 3 : 2;
-        public int Descricao => HasConta ? 4 : 3;
-        public int Categorizacao => HasConta ? 5 : 4;
-        public int Notas => HasConta ? 6 : 5;
-        public int MinCampos => HasConta ? 5 : 4; // Categorização/Notas tratadas com bounds-check
+        public int Descricao => (HasConta ? 4 : 3) + Saldo;
+        public int Categorizacao => (HasConta ? 5 : 4) + Saldo;
+        public int Notas => (HasConta ? 6 : 5) + Saldo;
+        public int MinCampos => (HasConta ? 5 : 4) + Saldo; // Categorização/Notas tratadas com bounds-check
     }
 }

@@ -141,9 +141,12 @@ public class RecurringOccurrenceService : IRecurringOccurrenceService
         int max = r.NumOcorrencias ?? int.MaxValue;
         var fim = r.DataFim ?? DateOnly.MaxValue;
         int count = existing.Count;
-        DateOnly current = existing.Count == 0
-            ? r.DataInicio
-            : NextDate(existing.Max(o => o.DataPrevista), r.Periodicidade);
+        // As datas seguem o calendário a partir de DataInicio (n períodos depois), não a última
+        // ocorrência: uma ocorrência adiada não desloca as seguintes e o dia 31 volta em cada mês.
+        int n = 0;
+        DateOnly current = r.DataInicio;
+        DateOnly? ultima = existing.Count == 0 ? null : existing.Max(o => o.DataPrevista);
+        while (current <= ultima) current = NextDate(r.DataInicio, r.Periodicidade, ++n);
 
         while (current <= fim && count < max
                && (current <= upTo || (ensureAtLeastOneOpen
@@ -158,7 +161,7 @@ public class RecurringOccurrenceService : IRecurringOccurrenceService
             db.RecurringOccurrences.Add(nova);
             existing.Add(nova);
             count++;
-            current = NextDate(current, r.Periodicidade);
+            current = NextDate(r.DataInicio, r.Periodicidade, ++n);
         }
     }
 
@@ -253,16 +256,16 @@ public class RecurringOccurrenceService : IRecurringOccurrenceService
         await tx.CommitAsync(ct);
     }
 
-    private static DateOnly NextDate(DateOnly current, Periodicidade p) => p switch
+    private static DateOnly NextDate(DateOnly inicio, Periodicidade p, int n) => p switch
     {
-        Periodicidade.Diaria     => current.AddDays(1),
-        Periodicidade.Semanal    => current.AddDays(7),
-        Periodicidade.Quinzenal  => current.AddDays(14),
-        Periodicidade.Mensal     => current.AddMonths(1),
-        Periodicidade.Trimestral => current.AddMonths(3),
-        Periodicidade.Semestral  => current.AddMonths(6),
-        Periodicidade.Anual      => current.AddYears(1),
-        Periodicidade.Custom     => current.AddDays(1),
-        _                        => current.AddDays(1)
+        Periodicidade.Diaria     => inicio.AddDays(n),
+        Periodicidade.Semanal    => inicio.AddDays(7 * n),
+        Periodicidade.Quinzenal  => inicio.AddDays(14 * n),
+        Periodicidade.Mensal     => inicio.AddMonths(n),
+        Periodicidade.Trimestral => inicio.AddMonths(3 * n),
+        Periodicidade.Semestral  => inicio.AddMonths(6 * n),
+        Periodicidade.Anual      => inicio.AddYears(n),
+        Periodicidade.Custom     => inicio.AddDays(n),
+        _                        => inicio.AddDays(n)
     };
 }
