@@ -185,6 +185,19 @@ public class MovementsTests
         await vm.NewCommand.ExecuteAsync(TipoMovimento.Saida);
         Assert.True(anexos.Exists(guardado!));
 
+        // Trocar ou remover o anexo e depois cancelar deixa o ficheiro do movimento gravado.
+        vm.Selected = vm.Movements.Single();
+        vm.OpenEditorAsync = async ed =>
+        {
+            await ed.LoadAsync();
+            await ed.AttachCommand.ExecuteAsync(null);
+            ed.RemoveAttachmentCommand.Execute(null);
+            return null;
+        };
+        await vm.EditCommand.ExecuteAsync(null);
+        Assert.True(anexos.Exists(guardado!));
+        Assert.Equal(guardado, vm.Movements.Single().AnexoPath);
+
         vm.Selected = vm.Movements.Single();
         vm.OpenEditorAsync = async ed =>
         {

@@ -69,13 +69,16 @@ public partial class CategoriesViewModel : ObservableObject
 
     private async Task LoadSubcategoriesAsync()
     {
+        var category = SelectedCategory;
         Subcategories.Clear();
-        if (SelectedCategory is null)
+        if (category is null)
         {
             return;
         }
 
-        var items = await _subcategoryRepo.GetByCategoryAsync(SelectedCategory.Id);
+        var items = await _subcategoryRepo.GetByCategoryAsync(category.Id);
+        // Outra categoria escolhida entretanto: a sua própria carga preenche a lista.
+        if (category != SelectedCategory) return;
         foreach (var s in items) Subcategories.Add(s);
     }
 

@@ -126,5 +126,5 @@ public partial class CategoryReportViewModel : ReportViewModelBase
     }
 
     protected override string FileBaseName =>
-        SelectedTipo.Tipo != Core.Enums.TipoMovimento.Entrada ? "despesas-categoria" : "receitas-categoria";
+        _lastTipo.Tipo != Core.Enums.TipoMovimento.Entrada ? "despesas-categoria" : "receitas-categoria";
 }

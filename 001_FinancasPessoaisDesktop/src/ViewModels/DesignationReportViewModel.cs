@@ -135,7 +135,7 @@ public partial class DesignationReportViewModel : ReportViewModelBase
         };
     }
 
-    protected override string FileBaseName => SelectedTipo.Tipo == TipoMovimento.Saida
+    protected override string FileBaseName => _lastTipo.Tipo == TipoMovimento.Saida
         ? "despesas-designacao"
         : "receitas-designacao";
 }

@@ -77,9 +77,10 @@ public partial class MovementEditorViewModel : ObservableObject
         var sourcePath = await PickAttachmentAsync();
         if (string.IsNullOrEmpty(sourcePath)) return;
 
-        // The previously stored file is deleted only after a new source path has been chosen, and
-        // the name returned by the copy replaces it.
-        if (!string.IsNullOrEmpty(AnexoFileName))
+        // A previous copy made in this dialog is deleted once a new source path has been chosen, and
+        // the name returned by the copy replaces it. The saved movement's own file stays until
+        // ApplyToModel, so cancelling keeps it.
+        if (!string.IsNullOrEmpty(AnexoFileName) && AnexoFileName != _movement.AnexoPath)
             _attachments.Delete(AnexoFileName);
         AnexoFileName = await _attachments.CopyAsync(sourcePath);
     }
@@ -122,8 +123,8 @@ public partial class MovementEditorViewModel : ObservableObject
     private void RemoveAttachment()
     {
         if (string.IsNullOrEmpty(AnexoFileName)) return;
-        // The stored file is deleted immediately, not when the movement is saved.
-        _attachments.Delete(AnexoFileName);
+        // A copy made in this dialog is deleted now; the saved movement's file only when it is saved.
+        if (AnexoFileName != _movement.AnexoPath) _attachments.Delete(AnexoFileName);
         AnexoFileName = null;
     }
 
@@ -316,8 +317,11 @@ public partial class MovementEditorViewModel : ObservableObject
 
     private async Task ReloadSubcategoriesAsync()
     {
+        var tipo = Tipo;
+        var options = await _subcatRepo.GetOptionsForMovementTypeAsync(tipo);
+        // A later type change started its own reload, which fills the list.
+        if (tipo != Tipo) return;
         SubcategoryOptions.Clear();
-        var options = await _subcatRepo.GetOptionsForMovementTypeAsync(Tipo);
         foreach (var o in options) SubcategoryOptions.Add(o);
     }
 
@@ -418,6 +422,9 @@ public partial class MovementEditorViewModel : ObservableObject
         _movement.Descricao = Descricao.Trim();
         // The description is trimmed, and blank notes are stored as null.
         _movement.Notas = string.IsNullOrWhiteSpace(Notas) ? null : Notas;
+        // The file that was replaced or removed goes now that the change is saved.
+        if (!string.IsNullOrEmpty(_movement.AnexoPath) && _movement.AnexoPath != AnexoFileName)
+            _attachments.Delete(_movement.AnexoPath);
         _movement.AnexoPath = AnexoFileName;
 
         // Cenário simples: 1 linha com subcategoria OU nenhuma.

@@ -147,10 +147,15 @@ public partial class MovementsViewModel : ObservableObject
         Pesquisa: string.IsNullOrWhiteSpace(SearchText) ? null : SearchText,
         SubcategoryId: SelectedSubcategoria?.Id);
 
+    private int _reloadVersion;
+
     private async Task ReloadMovementsAsync()
     {
+        var versao = ++_reloadVersion;
         var list = await _movementRepo.GetAsync(BuildFilter());
         var balances = await ComputeRunningBalancesAsync(SelectedConta?.Id);
+        // Uma recarga pedida depois (filtros mudados entretanto) mostra o seu próprio resultado.
+        if (versao != _reloadVersion) return;
         Movements.Clear();
         foreach (var m in list)
         {

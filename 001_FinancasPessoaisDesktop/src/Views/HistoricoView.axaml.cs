@@ -17,10 +17,14 @@ public partial class HistoricoView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
-    // Quando o VM chegar, injeta dialog e (re)constrói colunas
+    private HistoricoViewModel? _vm;
+
+    // Quando o VM chegar, injeta dialog e (re)constrói colunas; o anterior deixa de ser seguido
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        if (DataContext is HistoricoViewModel vm)
+        if (_vm is not null) _vm.PropertyChanged -= OnVmPropertyChanged;
+        _vm = DataContext as HistoricoViewModel;
+        if (_vm is HistoricoViewModel vm)
         {
             vm.PickSaveFileAsync = PickSaveFileAsync; // <- injeção
             vm.PropertyChanged += OnVmPropertyChanged;
