@@ -122,9 +122,9 @@ public partial class MovementsView : UserControl
             ? "Nenhum movimento para exportar com os filtros atuais."
             : $"{report.Exported} movimentos exportados.";
         // Movimentos com vários splits são gravados como "(múltiplos splits)" — avisamos que a categorização exacta se perde.
-        if (report.Exported > 0 && report.MovementosComMultiplosSplits > 0)
+        if (report.Exported > 0 && report.MovimentosComMultiplosSplits > 0)
         {
-            msg += $"\n{report.MovementosComMultiplosSplits} com vários splits foram exportados como \"(múltiplos splits)\" — a categorização exacta perde-se na exportação.";
+            msg += $"\n{report.MovimentosComMultiplosSplits} com vários splits foram exportados como \"(múltiplos splits)\" — a categorização exacta perde-se na exportação.";
         }
         await AlertAsync(msg);
     }

@@ -6,7 +6,7 @@ namespace FinancasPessoais.Core.Data;
 /// Cria contextos lendo o caminho actual em runtime a cada chamada — cada chamada a CreateDbContext
 /// devolve um context novo com o caminho atual do IDbPathProvider.
 /// </summary>
-public sealed partial class RuntimeDbContextFactory : IDbContextFactory<FinancasDbContext>
+public sealed class RuntimeDbContextFactory : IDbContextFactory<FinancasDbContext>
 {
     private readonly IDbPathProvider _pathProvider;
 

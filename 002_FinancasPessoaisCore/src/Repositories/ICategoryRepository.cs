@@ -14,6 +14,6 @@ public interface ICategoryRepository
     /// <summary>Atualiza nome/tipo/cor/ícone de uma categoria existente.</summary>
     Task UpdateAsync(Category category, CancellationToken ct = default);
 
-    /// <summary>Remove. Falha se houver subcategorias ou movimentos a referenciar (FK Restrict).</summary>
+    /// <summary>Remove a categoria e, em cascata, as suas subcategorias.</summary>
     Task DeleteAsync(int id, CancellationToken ct = default);
 }

@@ -2,7 +2,7 @@ namespace FinancasPessoais.Core.Repositories;
 
 /// <summary>
 /// Registo de designações (nomes de pessoas/casal/casa/etc.). Cada movimento pode carregar uma designação
-/// em texto livre (<c>Movement.Designacao</c>); esta tabela guarda os nomes que já foram usados, para
+/// em texto livre (<c>Movement.Descricao</c>); esta tabela guarda os nomes que já foram usados, para
 /// popular autocompletes e permitir análise por designação nos relatórios.
 /// </summary>
 public interface IDesignacaoRepository

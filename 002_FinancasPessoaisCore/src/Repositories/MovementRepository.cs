@@ -35,7 +35,7 @@ public class MovementRepository : IMovementRepository
             if (!string.IsNullOrWhiteSpace(filter.Pesquisa))
             {
                 var p = filter.Pesquisa.Trim();
-                q = q.Where(m => EF.Functions.Like(m.Descricao!, $"%{p}%"));
+                q = q.Where(m => EF.Functions.Like(m.Descricao, $"%{p}%"));
             }
             if (filter.SubcategoryId is { } subId)
                 q = q.Where(m => m.Splits.Any(s => s.SubcategoryId == subId));
@@ -67,11 +67,11 @@ public class MovementRepository : IMovementRepository
             .Where(t => ids.Contains(t.MovementOutId) || ids.Contains(t.MovementInId))
             .Select(t => new { t.MovementOutId, t.MovementInId })
             .ToListAsync(ct);
-        var direction = new Dictionary<int, FinancasPessoais.Core.Enums.TransferDirection>();
+        var direction = new Dictionary<int, TransferDirection>();
         foreach (var r in rows)
         {
-            direction[r.MovementOutId] = FinancasPessoais.Core.Enums.TransferDirection.Out;
-            direction[r.MovementInId] = FinancasPessoais.Core.Enums.TransferDirection.In;
+            direction[r.MovementOutId] = TransferDirection.Out;
+            direction[r.MovementInId] = TransferDirection.In;
         }
         foreach (var m in movements)
             if (direction.TryGetValue(m.Id, out var d)) m.TransferLeg = d;

@@ -31,11 +31,11 @@ public class TransferRepository : ITransferRepository
         var tipos = await db.Accounts.AsNoTracking()
             .Where(a => a.Id == contaOrigemId || a.Id == contaDestinoId)
             .Select(a => new { a.Id, a.Tipo }).ToListAsync(ct);
-        var origem = tipos.FirstOrDefault(t => t.Id == contaOrigemId)?.Tipo.EhPassivo() == true;
-        var destino = tipos.FirstOrDefault(t => t.Id == contaDestinoId)?.Tipo.EhPassivo() == true;
+        var origemPassivo = tipos.FirstOrDefault(t => t.Id == contaOrigemId)?.Tipo.EhPassivo() == true;
+        var destinoPassivo = tipos.FirstOrDefault(t => t.Id == contaDestinoId)?.Tipo.EhPassivo() == true;
 
-        var saida = new Movement { AccountId = contaOrigemId, Tipo = origem ? TipoMovimento.Entrada : TipoMovimento.Saida, Data = data, Valor = valor, Descricao = descricao, Notas = notas };
-        var entrada = new Movement { AccountId = contaDestinoId, Tipo = destino ? TipoMovimento.Saida : TipoMovimento.Entrada, Data = data, Valor = valor, Descricao = descricao, Notas = notas };
+        var saida = new Movement { AccountId = contaOrigemId, Tipo = origemPassivo ? TipoMovimento.Entrada : TipoMovimento.Saida, Data = data, Valor = valor, Descricao = descricao, Notas = notas };
+        var entrada = new Movement { AccountId = contaDestinoId, Tipo = destinoPassivo ? TipoMovimento.Saida : TipoMovimento.Entrada, Data = data, Valor = valor, Descricao = descricao, Notas = notas };
         db.Movements.Add(saida); db.Movements.Add(entrada);
         await db.SaveChangesAsync(ct);
 

@@ -83,12 +83,12 @@ public class BalanceService : IBalanceService
 
         var byAccount = accounts.Select(a =>
         {
-            decimal saldoAtual = 0;
+            decimal movimentado = 0;
             foreach (var m in movements)
-                if (m.AccountId == a.Id) saldoAtual += SignedDelta(m.Tipo, m.Valor);
+                if (m.AccountId == a.Id) movimentado += SignedDelta(m.Tipo, m.Valor);
 
             decimal sign = a.Tipo.EhPassivo() ? -1 : 1;
-            decimal saldoInicioMes = sign * (a.SaldoInicial + saldoAtual);  // apresentação (sobe se positivo)
+            decimal saldoAtual = sign * (a.SaldoInicial + movimentado);  // apresentação (sobe se positivo)
 
             decimal entradasPendentes = 0, saidasPendentes = 0;
             foreach (var p in pendentes)
@@ -109,8 +109,8 @@ public class BalanceService : IBalanceService
 
             return new AccountForecast(
                 Account: a,
-                SaldoAtual: saldoInicioMes,
-                SaldoFimMes: saldoInicioMes + entradasPendentes + saidasPendentes,
+                SaldoAtual: saldoAtual,
+                SaldoFimMes: saldoAtual + entradasPendentes + saidasPendentes,
                 EfeitoReceitas: entradasPendentes,
                 EfeitoDespesas: saidasPendentes);
         }).ToList();
@@ -256,13 +256,13 @@ public class BalanceService : IBalanceService
             .ToListAsync(ct);
 
         var primeiro = movements.Count > 0 ? movements[0].Data : inicioMes;
-        var meses0 = new DateOnly(primeiro.Year, primeiro.Month, 1);
-        if (meses0 > inicioMes) meses0 = inicioMes;
+        var primeiroMes = new DateOnly(primeiro.Year, primeiro.Month, 1);
+        if (primeiroMes > inicioMes) primeiroMes = inicioMes;
         // Só os últimos 'meses' meses; o primeiro fim de mês mostrado já soma os movimentos anteriores.
-        if (meses0 < inicioMes.AddMonths(1 - meses)) meses0 = inicioMes.AddMonths(1 - meses);
+        if (primeiroMes < inicioMes.AddMonths(1 - meses)) primeiroMes = inicioMes.AddMonths(1 - meses);
 
         var ends = new List<DateOnly>();
-        for (var cur = meses0; cur <= inicioMes; cur = cur.AddMonths(1))
+        for (var cur = primeiroMes; cur <= inicioMes; cur = cur.AddMonths(1))
             ends.Add(cur.AddMonths(1).AddDays(-1));
 
         // Running balance per account (começa no saldo inicial)
@@ -302,12 +302,12 @@ public class BalanceService : IBalanceService
             .ToListAsync(ct);
 
         var primeiro = movements.Count > 0 ? movements[0].Data : today;
-        var meses0 = new DateOnly(primeiro.Year, primeiro.Month, 1);
+        var primeiroMes = new DateOnly(primeiro.Year, primeiro.Month, 1);
         var fim = new DateOnly(today.Year, today.Month, 1);
-        if (meses0 > fim) meses0 = fim;
+        if (primeiroMes > fim) primeiroMes = fim;
 
         var ends = new List<DateOnly>();
-        for (var cur = meses0; cur <= fim; cur = cur.AddMonths(1))
+        for (var cur = primeiroMes; cur <= fim; cur = cur.AddMonths(1))
             ends.Add(cur.AddMonths(1).AddDays(-1));
 
         var running = accounts.ToDictionary(a => a.Id, a => a.SaldoInicial);

@@ -21,13 +21,13 @@ public class CreditPaymentService : ICreditPaymentService
         var credito = await db.CreditFacilities.Include(c => c.Account)
                         .FirstOrDefaultAsync(c => c.Id == facilityId, ct)
                         ?? throw new InvalidOperationException("Crédito não encontrado.");
-        var cont = credito.Account ?? throw new InvalidOperationException("Conta do crédito não encontrada.");
+        var conta = credito.Account ?? throw new InvalidOperationException("Conta do crédito não encontrada.");
         if (credito.PrazoMeses <= 0) throw new InvalidOperationException("Crédito já está liquidado.");
 
         // 2) dívida atual = saldo inicial + efeitos dos movimentos
-        var movs = await db.Movements.Where(m => m.AccountId == credito.Account!.Id)
+        var movs = await db.Movements.Where(m => m.AccountId == credito.Account.Id)
                             .Select(m => new { m.Tipo, m.Valor }).ToListAsync(ct);
-        var dividaAtual = cont.SaldoInicial + movs.Sum(m => SignedDelta(m.Tipo, m.Valor));
+        var dividaAtual = conta.SaldoInicial + movs.Sum(m => SignedDelta(m.Tipo, m.Valor));
         if (dividaAtual <= 0m)
             throw new InvalidOperationException("A conta de crédito não tem dívida por amortizar.");
 
@@ -81,7 +81,7 @@ public class CreditPaymentService : ICreditPaymentService
             await db.SaveChangesAsync(ct);
             db.MovementSplits.Add(new MovementSplit
             {
-                MovementId = prestacaoMov.Id, TransferToAccountId = credito.Account!.Id,
+                MovementId = prestacaoMov.Id, TransferToAccountId = credito.Account.Id,
                 CounterpartMovementId = abate.Id, Valor = capital
             });
         }
@@ -107,10 +107,10 @@ public class CreditPaymentService : ICreditPaymentService
         FinancasDbContext db, CancellationToken ct)
     {
         var cat = await db.Categories.Include(c => c.Subcategories)
-            .FirstOrDefaultAsync(c => c.Nome == "Encargos financeiros" && c.Tipo == TipoCategoria.Despesa, ct);
+            .FirstOrDefaultAsync(c => c.Nome == CreditCategories.Categoria && c.Tipo == TipoCategoria.Despesa, ct);
         if (cat is null)
         {
-            cat = new Category { Nome = "Encargos financeiros", Tipo = TipoCategoria.Despesa };
+            cat = new Category { Nome = CreditCategories.Categoria, Tipo = TipoCategoria.Despesa };
             db.Categories.Add(cat);
         }
         Subcategory Ensure(string nome)
@@ -119,9 +119,9 @@ public class CreditPaymentService : ICreditPaymentService
             if (sub is null) { sub = new Subcategory { Nome = nome }; cat.Subcategories.Add(sub); }
             return sub;
         }
-        var juros = Ensure("Juros de crédito");
-        var selo = Ensure("Imposto de selo");
-        var comissao = Ensure("Comissão de processamento");
+        var juros = Ensure(CreditCategories.Juros);
+        var selo = Ensure(CreditCategories.ImpostoSelo);
+        var comissao = Ensure(CreditCategories.Comissao);
         await db.SaveChangesAsync(ct);   // garante Ids
         return (juros.Id, selo.Id, comissao.Id);
     }

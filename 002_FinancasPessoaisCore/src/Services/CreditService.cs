@@ -66,24 +66,24 @@ public class CreditService : ICreditService
         if (!byFacility.TryGetValue(f.Id, out var pays)) return Array.Empty<CreditPaymentRow>();
         var ordered = pays.OrderBy(p => p.Id).ToList();
 
-        var items = new List<(int N, int MovementId, DateOnly Data, decimal Prestacao, decimal Juro, decimal Selo, decimal Comissao)>();
+        var items = new List<(int Numero, int MovementId, DateOnly Data, decimal Juro, decimal Capital, decimal Selo, decimal Comissao)>();
         for (int i = 0; i < ordered.Count; i++)
         {
             var p = ordered[i];
             if (!movById.TryGetValue(p.MovementId, out var mov)) continue;
-            var juro = mov.Splits.Where(s => s.TransferToAccountId == f.AccountId).Sum(s => s.Valor);
-            var selo = mov.Splits.Where(s => !s.IsTransfer && s.Subcategory?.Nome == "Imposto de selo").Sum(s => s.Valor);
-            var comissao = mov.Splits.Where(s => !s.IsTransfer && s.Subcategory?.Nome == "Comissão de processamento").Sum(s => s.Valor);
-            var principal = mov.Valor - juro - selo - comissao;
-            items.Add((i + 1, p.MovementId, mov.Data, principal, juro, selo, comissao));
+            var capital = mov.Splits.Where(s => s.TransferToAccountId == f.AccountId).Sum(s => s.Valor);
+            var selo = mov.Splits.Where(s => !s.IsTransfer && s.Subcategory?.Nome == CreditCategories.ImpostoSelo).Sum(s => s.Valor);
+            var comissao = mov.Splits.Where(s => !s.IsTransfer && s.Subcategory?.Nome == CreditCategories.Comissao).Sum(s => s.Valor);
+            var juro = mov.Valor - capital - selo - comissao;
+            items.Add((i + 1, p.MovementId, mov.Data, juro, capital, selo, comissao));
         }
 
-        var debt = dividaAtual + items.Sum(x => x.Item5);
+        var debt = dividaAtual + items.Sum(x => x.Capital);
         var rows = new List<CreditPaymentRow>();
         foreach (var x in items)
         {
-            debt -= x.Item5;
-            rows.Add(new CreditPaymentRow(x.Item1, x.Item2, x.Item3, x.Item4 + x.Item5, x.Item4, x.Item5, x.Item6, x.Item7, debt));
+            debt -= x.Capital;
+            rows.Add(new CreditPaymentRow(x.Numero, x.MovementId, x.Data, x.Juro + x.Capital, x.Juro, x.Capital, x.Selo, x.Comissao, debt));
         }
         rows.Reverse();
         return rows;

@@ -8,7 +8,7 @@ public interface IImportExportService
     /// <summary>Exporta os movimentos indicados para CSV.</summary>
     Task<ExportReport> ExportMovementsAsync(string destinationPath, IReadOnlyList<Movement> movements, CancellationToken ct = default);
 
-    /// <summary>Gera um CSV modelo para importação. <paramref name="contaDestino"/> é opcional.</summary>
+    /// <summary>Gera o modelo Excel (.xlsx) para importação. <paramref name="contaDestino"/> é opcional.</summary>
     Task WriteImportTemplateAsync(string destinationPath, string? contaDestino = null, CancellationToken ct = default);
 
     /// <summary>Importa um CSV para o cofre. <paramref name="defaultAccountId"/>: conta usada quando a conta não vem preenchida no CSV.</summary>

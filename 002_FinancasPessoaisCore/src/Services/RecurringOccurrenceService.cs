@@ -79,18 +79,18 @@ public class RecurringOccurrenceService : IRecurringOccurrenceService
     }
 
     // Avisos: ocorrências Pendentes de hoje em diante (até 60 dias) cuja data cai dentro dos
-    // dias de aviso do movimento (Aviso_Dias_Antes > 0).
+    // dias de aviso do movimento (AvisoDiasAntes > 0).
     public async Task<IReadOnlyList<RecurringOccurrence>> GetAlertsAsync(DateOnly today, CancellationToken ct = default)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
         var horizon = today.AddDays(60);
-        var duVinda = await db.RecurringOccurrences.AsNoTracking()
+        var proximas = await db.RecurringOccurrences.AsNoTracking()
             .Include(o => o.RecurringMovement).ThenInclude(r => r!.Account)
             .Where(o => o.Estado == EstadoOcorrencia.Pendente && o.DataPrevista >= today
                         && o.DataPrevista <= horizon)
             .OrderBy(o => o.DataPrevista).ToListAsync(ct);
-        return duVinda
-            .Where(o => o.RecurringMovement is { AvisoDiasAntes: > 0 } rr
+        return proximas
+            .Where(o => o.RecurringMovement is { AvisoDiasAntes: > 0 }
                         && o.DataPrevista.DayNumber - today.DayNumber <= o.RecurringMovement.AvisoDiasAntes)
             .ToList();
     }
