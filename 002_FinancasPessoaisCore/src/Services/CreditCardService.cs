@@ -29,7 +29,7 @@ public class CreditCardService : ICreditCardService
             .Select(m => new { m.AccountId, m.Tipo, m.Valor, m.Data }).ToListAsync(ct);
 
         var today = DateOnly.FromDateTime(DateTime.Today);
-        var list = cards.Select(c =>
+        return cards.Select(c =>
         {
             decimal ini = c.Account?.SaldoInicial ?? 0m;
             var cm = movs.Where(m => m.AccountId == c.AccountId).ToList();
@@ -42,7 +42,6 @@ public class CreditCardService : ICreditCardService
             return new CardSummary(c, c.Account?.Nome ?? string.Empty, divida, c.Limite,
                 c.TaxaAnual, dataFecho, dividaFechada);
         }).OrderBy(s => s.ContaNome).ToList();
-        return list;
     }
 
     // Último dia de fecho (<= hoje). O dia de fecho é limitado ao intervalo 1..28.

@@ -422,7 +422,7 @@ public class CsvImportExportService : IImportExportService
 
     private static string[] ParseCsvLine(string line)
     {
-        var result = new System.Collections.Generic.List<string>();
+        var result = new List<string>();
         var current = new StringBuilder();
         bool inQuotes = false;
         for (int i = 0; i < line.Length; i++)
