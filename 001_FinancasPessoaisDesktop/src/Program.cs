@@ -46,10 +46,10 @@ static class Program
     }
 
     // Culture.current vem das definicoes regionais do Windows. Se forem
-    // en-US, o DecimalTextBox.ConvertBack falha em Parse("5,5", CurrentCulture) e
+    // en-US, a conversão de decimais dos bindings falha em Parse("5,5", CurrentCulture) e
     // devolve UnsetValue -> erro de binding no Avalonia. Tambem e preciso setar
     // DefaultThreadCurrentCulture, que rege o CurrentCulture das threads in-flight
-    // (Tasks continuadas pelo thread-pool) durante o login inicial.
+    // (Tasks continuadas pelo thread-pool) durante o arranque.
     private static void ForcePortugueseCulture()
     {
         var culture = CultureInfo.GetCultureInfo("pt-PT");
@@ -96,7 +96,7 @@ static class Program
             var path = Path.Combine(AppPaths.DataDirectory, "crash.log");
             // Each entry is a local timestamp and origin line, then the exception's ToString, then
             // a blank line separating entries.
-            var linha = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {origem}{System.Environment.NewLine}{ex}{System.Environment.NewLine}{System.Environment.NewLine}";
+            var linha = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {origem}{Environment.NewLine}{ex}{Environment.NewLine}{Environment.NewLine}";
             // AppendAllText creates the file when absent and appends otherwise, so entries
             // accumulate across runs.
             File.AppendAllText(path, linha);

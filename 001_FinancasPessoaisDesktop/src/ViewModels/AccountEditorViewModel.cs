@@ -168,7 +168,7 @@ public partial class AccountEditorViewModel : ObservableObject
     /// Covers the liability types other than the credit card; only these get the instalment
     /// preview.
     /// </summary>
-    public bool IsCreditoAmortizado => Tipo.EhPassivo() && !(Tipo == TipoConta.CartaoCredito);
+    public bool IsCreditoAmortizado => Tipo.EhPassivo() && Tipo != TipoConta.CartaoCredito;
     public string SaldoLabel => IsCredito ? "Saldo em dívida" : "Saldo inicial";
 
     static readonly CultureInfo Pt = CultureInfo.GetCultureInfo("pt-PT");

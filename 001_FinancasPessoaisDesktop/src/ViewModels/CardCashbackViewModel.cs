@@ -32,11 +32,11 @@ public partial class CardCashbackViewModel : ObservableObject
 {
     private static readonly CultureInfo Pt = CultureInfo.GetCultureInfo("pt-PT");
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsValid))]
     private decimal _valor;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _descricao = string.Empty;
 
     [ObservableProperty]

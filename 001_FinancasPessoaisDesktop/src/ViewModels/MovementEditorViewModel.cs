@@ -49,8 +49,8 @@ public partial class MovementEditorViewModel : ObservableObject
     [ObservableProperty]
     private bool _accountLocked;
 
-    private readonly FinancasPessoais.Core.Repositories.ISubcategoryRepository _subcatRepo;
-    private readonly FinancasPessoais.Core.Services.IAttachmentService _attachments;
+    private readonly ISubcategoryRepository _subcatRepo;
+    private readonly IAttachmentService _attachments;
     /// <summary>
     /// Stays false until LoadAsync finishes, so setting Tipo in the constructor does not trigger a
     /// reload that would discard splits.
@@ -155,7 +155,7 @@ public partial class MovementEditorViewModel : ObservableObject
     public ObservableCollection<SubcategoryOption> SubcategoryOptions { get; } = [];
 
     /// <summary>
-    /// Distribuição do movimento (Splits v2). Mesmo para 1 categoria (cenário comum)
+    /// Distribuição do movimento. Mesmo para 1 categoria (cenário comum)
     /// ou para N partes (cenário "Dividir") — banda 2 do diálogo único fica hidden
     /// enquanto Splits.Count == 1 exceto se a única linha for Transfer interno.
     /// </summary>
@@ -216,19 +216,19 @@ public partial class MovementEditorViewModel : ObservableObject
 
         // Hidratar Splits das linhas existentes (Edicao) — separado da criação inicial
         // para garantir que SubcategoryOptions/Accounts já estão povoadas.
-        foreach (var ex in ExistingSplits)
+        foreach (var existente in ExistingSplits)
         {
-            var row = new SplitRow { Valor = ex.Valor };
+            var row = new SplitRow { Valor = existente.Valor };
             // A destination account marks a transfer row. Otherwise the subcategory is matched by
             // id, and an id missing from the current options leaves the row without a subcategory.
-            if (ex.TransferToAccountId is int destId)
+            if (existente.TransferToAccountId is int destId)
             {
                 row.IsTransfer = true;
                 row.SelectedTransferAccount = Accounts.FirstOrDefault(a => a.Id == destId);
             }
             else
             {
-                row.SelectedSubcategory = SubcategoryOptions.FirstOrDefault(o => o.Id == ex.SubcategoryId);
+                row.SelectedSubcategory = SubcategoryOptions.FirstOrDefault(o => o.Id == existente.SubcategoryId);
             }
             AddSplitRow(row);
         }
@@ -434,10 +434,10 @@ public partial class MovementEditorViewModel : ObservableObject
         {
             // In the simple case the row's own amount is ignored: a subcategory on the single row
             // gets the whole Valor, and without one no split is saved.
-            var first = PrimeiroSplit?.SelectedSubcategory;
-            splits = first is null
+            var primeiraSubcategoria = PrimeiroSplit?.SelectedSubcategory;
+            splits = primeiraSubcategoria is null
                 ? []
-                : [new MovementSplitInput(first.Id, Valor)];
+                : [new MovementSplitInput(primeiraSubcategoria.Id, Valor)];
         }
         else
         {

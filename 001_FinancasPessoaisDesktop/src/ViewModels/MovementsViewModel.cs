@@ -401,7 +401,7 @@ public partial class MovementsViewModel : ObservableObject
     private bool HasSelection => Selected is not null;
     private bool CanCreateMovement(TipoMovimento tipo) => HasAccounts;
 
-    /// <summary>Mostra a opção "Mostrar compras em parcelas" só quando o filtro
+    /// <summary>Mostra as ações do cartão (compra, pagamento, reembolso) só quando o filtro
     /// está num cartão.</summary>
     public bool IsCartaoSelecionado => SelectedConta?.EhCartao ?? false;
 }

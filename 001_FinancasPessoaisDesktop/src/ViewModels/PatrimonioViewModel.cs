@@ -48,7 +48,7 @@ public partial class PatrimonioViewModel : ObservableObject
     public ObservableCollection<PatrimonioRow> Linhas { get; } = new();
 
     /// <summary>Gráfico em linha com Ativos / Passivos / Líquido por mês.</summary>
-    [ObservableProperty] private ISeries[] _series = System.Array.Empty<ISeries>();
+    [ObservableProperty] private ISeries[] _series = Array.Empty<ISeries>();
     [ObservableProperty] private Axis[] _xAxes = [new Axis()];
     [ObservableProperty] private Axis[] _yAxes = [new Axis()];
 

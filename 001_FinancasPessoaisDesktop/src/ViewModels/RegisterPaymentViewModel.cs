@@ -15,7 +15,7 @@ namespace FinancasPessoais.Desktop.ViewModels;
 public partial class RegisterPaymentViewModel : ObservableObject
 {
     /// <summary>Montantes da prestação a pagar; <c>null</c> se o crédito já está liquidado.</summary>
-    private readonly string? _prestacao;
+    private readonly string? _prestacaoTexto;
     private string _resumo = string.Empty;
 
     /// <summary>Nome do crédito (para o subtítulo do diálogo).</summary>
@@ -40,13 +40,13 @@ public partial class RegisterPaymentViewModel : ObservableObject
     private DateTimeOffset _data;
 
     /// <summary>Válido quando há prestação por pagar, conta e data.</summary>
-    public bool IsValid => _prestacao is not null && Conta is not null && Data != default;
+    public bool IsValid => _prestacaoTexto is not null && Conta is not null && Data != default;
 
     public RegisterPaymentViewModel(CreditSummary credito, IReadOnlyList<Account> contas)
     {
         CreditoNome = credito.ContaNome;
         var prestacao = credito.Quadro.Count > 0 ? credito.Quadro[0] : null;
-        _prestacao = prestacao is not null
+        _prestacaoTexto = prestacao is not null
             ? $"Prestação: {prestacao.Total.ToString("N2", Pt)} €  (capital {prestacao.Capital.ToString("N2", Pt)} + juro "
               + $"{prestacao.Juro.ToString("N2", Pt)} + selo {prestacao.Selo.ToString("N2", Pt)} + comissão {prestacao.Comissao.ToString("N2", Pt)})"
             : null;
@@ -60,16 +60,16 @@ public partial class RegisterPaymentViewModel : ObservableObject
     /// <summary>Recalcula o resumo a partir de Conta e Data.</summary>
     public void AtualizarResumo()
     {
-        if (_prestacao is null)
+        if (_prestacaoTexto is null)
         {
             Resumo = "Crédito já liquidado.";
             return;
         }
 
         var contaNome = Conta?.Nome ?? "(sem conta)";
-        var data = Data == default ? "" : $" a {Data:dd-MM-yyyy}";
+        var dataTexto = Data == default ? "" : $" a {Data:dd-MM-yyyy}";
 
-        Resumo = $"{_prestacao}{data} · débito {contaNome}";
+        Resumo = $"{_prestacaoTexto}{dataTexto} · débito {contaNome}";
     }
 
     partial void OnContaChanged(Account? value)

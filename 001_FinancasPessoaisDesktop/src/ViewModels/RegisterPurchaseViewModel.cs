@@ -15,7 +15,7 @@ public record PurchaseInput(decimal Valor, string Descricao, IReadOnlyList<Movem
 
 /// <summary>
 /// ViewModel do quadro de registo e edição de uma compra no cartão. É
-/// deliberadamente parecido com <see cref="RegisterMovementViewModel"/> mas sem o
+/// deliberadamente parecido com <see cref="MovementEditorViewModel"/> mas sem o
 /// Tipo (sempre Despesa) nem a conta de débito (o cartão é o emissor).
 /// </summary>
 public partial class RegisterPurchaseViewModel : ObservableObject
@@ -230,21 +230,21 @@ public partial class RegisterPurchaseViewModel : ObservableObject
                     ? s.SelectedTransferAccount is not null
                     : s.SelectedSubcategory is not null)
                 .Select(s => s.IsTransfer
-                    ? new FinancasPessoais.Core.Repositories.MovementSplitInput(
+                    ? new MovementSplitInput(
                         SubcategoryId: null,
                         Valor: s.Valor,
                         TransferToAccountId: s.SelectedTransferAccount!.Id)
-                    : new FinancasPessoais.Core.Repositories.MovementSplitInput(
+                    : new MovementSplitInput(
                         SubcategoryId: s.SelectedSubcategory!.Id,
                         Valor: s.Valor,
                         TransferToAccountId: null))
                 .ToList()
             : PrimeiroSplit?.SelectedSubcategory is { } sub
-                ? new System.Collections.Generic.List<FinancasPessoais.Core.Repositories.MovementSplitInput>
+                ? new List<MovementSplitInput>
                 {
                     new(sub.Id, Valor, null)
                   }
-                : new System.Collections.Generic.List<FinancasPessoais.Core.Repositories.MovementSplitInput>();
+                : new List<MovementSplitInput>();
 
         return new PurchaseInput(
             Valor,

@@ -19,7 +19,7 @@ using FinancasPessoais.Core.Repositories;
 namespace FinancasPessoais.Desktop.ViewModels;
 
 /// <summary>
-/// Edita o desdobramento de um movimento em várias tarefas (subcategorias
+/// Edita o desdobramento de um movimento em várias partes (subcategorias
 /// e/ou transferências para outras contas).
 /// <para>
 /// A soma/diferença/aviso refrescam de cada vez que uma linha muda ou
@@ -46,7 +46,7 @@ public partial class SplitEditorViewModel : ObservableObject
     /// Liga-se ao atalho para criar uma subcategoria a partir da própria
     /// janela (de acordo com o tipo do movimento).
     /// </summary>
-    public System.Func<TipoMovimento, Task<SubcategoryOption?>>? OpenNewCategoryAsync { get; set; }
+    public Func<TipoMovimento, Task<SubcategoryOption?>>? OpenNewCategoryAsync { get; set; }
 
     public SplitEditorViewModel(
         decimal valorMovimento,

@@ -122,12 +122,12 @@ public partial class TransferEditorViewModel : ObservableObject
         ContaOrigem = temp;
 
         // Os bloqueios acompanham as contas trocadas.
-        var origemLockedAntes = DestinoLocked;
-        var destinoLockedAntes = OrigemLocked;
+        var destinoLockedAntes = DestinoLocked;
+        var origemLockedAntes = OrigemLocked;
         // Both locks are read before either is written; assigning directly would copy the
         // already-overwritten flag to both sides.
-        OrigemLocked = origemLockedAntes;
-        DestinoLocked = destinoLockedAntes;
+        OrigemLocked = destinoLockedAntes;
+        DestinoLocked = origemLockedAntes;
     }
 
     // Título do diálogo (evita que o XAML faça lógica).

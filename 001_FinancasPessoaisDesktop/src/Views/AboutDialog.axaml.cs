@@ -25,7 +25,7 @@ public partial class AboutDialog : Window
         // With no top level or launcher, the click does nothing.
         var launcher = TopLevel.GetTopLevel(this)?.Launcher;
         if (launcher is not null)
-            await launcher.LaunchUriAsync(new System.Uri(ManualUrl));
+            await launcher.LaunchUriAsync(new Uri(ManualUrl));
     }
 
     private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();

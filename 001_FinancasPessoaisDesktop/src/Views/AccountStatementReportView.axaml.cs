@@ -25,10 +25,10 @@ public partial class AccountStatementReportView : UserControl
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        if (DataContext is AccountStatementReportViewModel account)
+        if (DataContext is AccountStatementReportViewModel vm)
         {
-            account.PickSaveFileAsync = PickSaveAsync;
-            account.AlertAsync = AlertAsync;
+            vm.PickSaveFileAsync = PickSaveAsync;
+            vm.AlertAsync = AlertAsync;
         }
     }
 

@@ -17,7 +17,7 @@ public partial class AgendaView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
-    private void OnDataContextChanged(object? sender, System.EventArgs e)
+    private void OnDataContextChanged(object? sender, EventArgs e)
     {
         if (DataContext is AgendaViewModel agendaVm)
         {
@@ -50,7 +50,7 @@ public partial class AgendaView : UserControl
     }
 
     // Diálogo "registar prestação": devolve a escolha, ou null se cancelado.
-    private async Task<PaymentChoice?> PickPaymentAsync(CreditSummary credito, IReadOnlyList<Core.Models.Account> contas)
+    private async Task<PaymentChoice?> PickPaymentAsync(CreditSummary credito, IReadOnlyList<Account> contas)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
             return null;

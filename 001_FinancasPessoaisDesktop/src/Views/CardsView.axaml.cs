@@ -20,8 +20,8 @@ public partial class CardsView : UserControl
 
     private async void OnCartaoDoubleTapped(object? sender, TappedEventArgs e)
     {
-        if (e.Source is not Control conhecida ||
-            conhecida.FindAncestorOfType<DataGridRow>() is null)
+        if (e.Source is not Control source ||
+            source.FindAncestorOfType<DataGridRow>() is null)
         {
             return;
         }

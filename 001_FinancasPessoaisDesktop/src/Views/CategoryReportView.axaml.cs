@@ -15,7 +15,7 @@ public partial class CategoryReportView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
-    private void OnDataContextChanged(object? sender, System.EventArgs e)
+    private void OnDataContextChanged(object? sender, EventArgs e)
     {
         if (DataContext is CategoryReportViewModel vm)
         {
@@ -34,20 +34,20 @@ public partial class CategoryReportView : UserControl
         }
     }
 
-    private async System.Threading.Tasks.Task ShowDetailAsync(
+    private async Task ShowDetailAsync(
         string title, string subtitle, IReadOnlyList<MovementDetailLine> lines)
     {
         if (TopLevel.GetTopLevel(this) is not Window window) return;
         await new MovementDetailDialog(new MovementDetailViewModel(title, subtitle, lines)).ShowDialog(window);
     }
 
-    private async System.Threading.Tasks.Task<string?> PickSaveAsync(string defaultName, string ext)
+    private async Task<string?> PickSaveAsync(string defaultName, string ext)
     {
         if (TopLevel.GetTopLevel(this) is not Window window) return null;
         return await ReportFilePicker.PickSaveAsync(window, defaultName, ext);
     }
 
-    private async System.Threading.Tasks.Task AlertAsync(string message)
+    private async Task AlertAsync(string message)
     {
         if (TopLevel.GetTopLevel(this) is not Window window) return;
         await new AlertDialog(message).ShowDialog(window);

@@ -32,7 +32,7 @@ public partial class DesignationReportView : UserControl
             vm.DrillDownCommand.Execute(row);
     }
 
-    private async Task ShowDetailAsync(string title, string? subtitle, System.Collections.Generic.IReadOnlyList<Core.Services.MovementDetailLine> lines)
+    private async Task ShowDetailAsync(string title, string? subtitle, IReadOnlyList<MovementDetailLine> lines)
     {
         if (TopLevel.GetTopLevel(this) is not Window w) return;
         var vm = new MovementDetailViewModel(title, subtitle, lines);

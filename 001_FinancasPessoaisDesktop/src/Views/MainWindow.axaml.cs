@@ -133,7 +133,7 @@ public partial class MainWindow : Window
 
     private async void OnNewFileClick(object? sender, RoutedEventArgs e)
     {
-        var path = await ReportFilePicker.PickSaveAsync(this, "financas.db", "db");
+        var path = await ReportFilePicker.PickSaveAsync(this, AppPaths.DatabaseFileName, "db");
         if (string.IsNullOrEmpty(path)) return;
         _session.NewDatabase(path);
         await AfterFileSwitchAsync();

@@ -21,7 +21,7 @@ public partial class MovementsView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
-    private void OnDataContextChanged(object? sender, System.EventArgs e)
+    private void OnDataContextChanged(object? sender, EventArgs e)
     {
         if (DataContext is MovementsViewModel vm)
         {
@@ -98,7 +98,7 @@ public partial class MovementsView : UserControl
             return;
         }
 
-        var path = await ReportFilePicker.PickSaveAsync(owner, $"movimentos-{System.DateTime.Today:yyyy-MM-dd}.csv", "csv");
+        var path = await ReportFilePicker.PickSaveAsync(owner, $"movimentos-{DateTime.Today:yyyy-MM-dd}.csv", "csv");
         if (path is null)
         {
             return;
@@ -112,7 +112,7 @@ public partial class MovementsView : UserControl
         {
             report = await svc.ExportMovementsAsync(path, movements);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await AlertAsync("Falha na exportação: " + ex.Message);
             return;
@@ -136,7 +136,7 @@ public partial class MovementsView : UserControl
             return;
         }
 
-        var path = await ReportFilePicker.PickSaveAsync(owner, $"movimentos-{System.DateTime.Today:yyyy-MM-dd}.pdf", "pdf");
+        var path = await ReportFilePicker.PickSaveAsync(owner, $"movimentos-{DateTime.Today:yyyy-MM-dd}.pdf", "pdf");
         if (path is null)
         {
             return;
@@ -161,7 +161,7 @@ public partial class MovementsView : UserControl
         {
             ReportExporter.ExportPdf(table, path);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await AlertAsync("Falha na exportação: " + ex.Message);
             return;
@@ -197,7 +197,7 @@ public partial class MovementsView : UserControl
         {
             await svc.WriteImportTemplateAsync(file.Path.LocalPath, contaNome);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await AlertAsync("Falha ao gravar o modelo: " + ex.Message);
             return;
@@ -239,7 +239,7 @@ public partial class MovementsView : UserControl
         {
             preview = await svc.PreviewImportAsync(path);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await AlertAsync("Falha ao ler o ficheiro: " + ex.Message);
             return;
@@ -258,10 +258,10 @@ public partial class MovementsView : UserControl
             await AlertAsync("O ficheiro não tem movimentos para importar.");
             return;
         }
-        var noQue = preview.Linhas == 1 ? "movimento" : "movimentos";
+        var palavraMovimento = preview.Linhas == 1 ? "movimento" : "movimentos";
         var pergunta = preview.TemColunaConta
-            ? $"Vai importar {preview.Linhas} {noQue}. As contas vêm do próprio ficheiro. Continuar?"
-            : $"Vai importar {preview.Linhas} {noQue} para a conta \"{conta!.Display}\". Continuar?";
+            ? $"Vai importar {preview.Linhas} {palavraMovimento}. As contas vêm do próprio ficheiro. Continuar?"
+            : $"Vai importar {preview.Linhas} {palavraMovimento} para a conta \"{conta!.Display}\". Continuar?";
         if (!await ConfirmAsync(pergunta))
         {
             return;
@@ -272,7 +272,7 @@ public partial class MovementsView : UserControl
         {
             report = await svc.ImportMovementsAsync(path, conta?.Id);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await AlertAsync("Falha na importação: " + ex.Message);
             return;
@@ -308,7 +308,7 @@ public partial class MovementsView : UserControl
         var designacaoRepo = Program.Services.GetRequiredService<IDesignacaoRepository>();
         var designacoes = await designacaoRepo.GetAllNamesAsync();
         var contaRepo = Program.Services.GetRequiredService<IAccountRepository>();
-        var contas = (await contaRepo.GetAllAsync()).Where(a => a.Ativa && a.Tipo != Core.Enums.TipoConta.CartaoCredito && a.Id != card.Card.AccountId).ToList();
+        var contas = (await contaRepo.GetAllAsync()).Where(a => a.Ativa && a.Tipo != TipoConta.CartaoCredito && a.Id != card.Card.AccountId).ToList();
 
         var dialog = new RegisterPurchaseDialog(new RegisterPurchaseViewModel(card, opcoes, contas, designacoes));
         var input = await dialog.ShowDialog<PurchaseInput?>(owner);
@@ -318,7 +318,7 @@ public partial class MovementsView : UserControl
         var movement = new Core.Models.Movement
         {
             AccountId = card.Card.AccountId,
-            Tipo = Core.Enums.TipoMovimento.CompraCartao,
+            Tipo = TipoMovimento.CompraCartao,
             Data = input.Data,
             Valor = input.Valor,
             Descricao = input.Descricao,
@@ -329,7 +329,7 @@ public partial class MovementsView : UserControl
     }
 
     // Editar compra a cartão — reusa o RegisterPurchaseViewModel com os splits originais, para o utilizador ver e poder mudar o montante/subcategoria.
-    private async System.Threading.Tasks.Task<PurchaseInput?> OpenPurchaseEditorAsync(Core.Models.Movement existing)
+    private async Task<PurchaseInput?> OpenPurchaseEditorAsync(Core.Models.Movement existing)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
         {
@@ -352,7 +352,7 @@ public partial class MovementsView : UserControl
         var contaRepo = Program.Services.GetRequiredService<IAccountRepository>();
         var todasContas = await contaRepo.GetAllAsync();
         var refsEmSplits = splitsExisting.Where(s => s.TransferToAccountId is int).Select(s => s.TransferToAccountId!.Value).ToHashSet();
-        var contas = todasContas.Where(a => a.Id != card.Card.AccountId && a.Tipo != Core.Enums.TipoConta.CartaoCredito && (a.Ativa || refsEmSplits.Contains(a.Id))).ToList();
+        var contas = todasContas.Where(a => a.Id != card.Card.AccountId && a.Tipo != TipoConta.CartaoCredito && (a.Ativa || refsEmSplits.Contains(a.Id))).ToList();
 
         var dialog = new RegisterPurchaseDialog(new RegisterPurchaseViewModel(card, opcoes, contas, designacoes, existing, splitsExisting));
         return await dialog.ShowDialog<PurchaseInput?>(owner);
@@ -401,14 +401,14 @@ public partial class MovementsView : UserControl
             }
             await designacaoRepo.EnsureExistsAsync(choice.Descricao);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await AlertAsync(ex.Message);
         }
         if (DataContext is MovementsViewModel vm) { await vm.LoadAsync(); }
     }
 
-    private async System.Threading.Tasks.Task<CardCashbackChoice?> OpenCashbackEditorAsync(Core.Models.Movement existing)
+    private async Task<CardCashbackChoice?> OpenCashbackEditorAsync(Core.Models.Movement existing)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
         {
@@ -451,7 +451,7 @@ public partial class MovementsView : UserControl
         var accountRepo = Program.Services.GetRequiredService<IAccountRepository>();
         var todasContas = await accountRepo.GetAllAsync();
         // Conta para debitar — exclui passivos (dívida não se debita de dívida), cartões e contas inativas.
-        var contas = todasContas.Where(a => !a.Tipo.EhPassivo() && a.Tipo != Core.Enums.TipoConta.CartaoCredito && a.Ativa).ToList();
+        var contas = todasContas.Where(a => !a.Tipo.EhPassivo() && a.Tipo != TipoConta.CartaoCredito && a.Ativa).ToList();
         if (contas.Count == 0)
         {
             await AlertAsync("Não há nenhuma conta para pagar. Crie/ative uma conta primeiro.");
@@ -472,14 +472,14 @@ public partial class MovementsView : UserControl
             // Feedback com a data exata do agendamento.
             await AlertAsync($"Pagamento agendado para {choice.Data:dd/MM/yyyy}. Confirma-o na Agenda nesse dia.");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             await AlertAsync(ex.Message);
         }
         if (DataContext is MovementsViewModel vm) { await vm.LoadAsync(); }
     }
 
-    private async System.Threading.Tasks.Task<TransferRequest?> OpenTransferEditorAsync(TransferEditorViewModel editorVm)
+    private async Task<TransferRequest?> OpenTransferEditorAsync(TransferEditorViewModel editorVm)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
         {
@@ -489,7 +489,7 @@ public partial class MovementsView : UserControl
         return await window.ShowDialog<TransferRequest?>(owner);
     }
 
-    private async System.Threading.Tasks.Task<System.ValueTuple<Core.Models.Movement, System.Collections.Generic.IReadOnlyList<MovementSplitInput>>?> OpenEditorAsync(MovementEditorViewModel editorVm)
+    private async Task<(Core.Models.Movement, IReadOnlyList<MovementSplitInput>)?> OpenEditorAsync(MovementEditorViewModel editorVm)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
         {
@@ -500,7 +500,7 @@ public partial class MovementsView : UserControl
         return result is null ? null : (result.Movement, result.Splits);
     }
 
-    private async System.Threading.Tasks.Task<bool> ConfirmAsync(string message)
+    private async Task<bool> ConfirmAsync(string message)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
         {
@@ -509,7 +509,7 @@ public partial class MovementsView : UserControl
         return await new ConfirmDialog(message).ShowDialog<bool>(owner);
     }
 
-    private async System.Threading.Tasks.Task AlertAsync(string message)
+    private async Task AlertAsync(string message)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
         {

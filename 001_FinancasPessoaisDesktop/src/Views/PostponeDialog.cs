@@ -1,9 +1,5 @@
-using System.Diagnostics.CodeAnalysis;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using System.Runtime.CompilerServices;
-using Avalonia.Markup.Xaml;
 
 
 namespace FinancasPessoais.Desktop.Views;

@@ -3,7 +3,6 @@ using FinancasPessoais.Core.Models;
 using FinancasPessoais.Core.Repositories;
 using FinancasPessoais.Core.Services;
 using FinancasPessoais.Desktop.ViewModels;
-using FinancasPessoais.Desktop.Views;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace FinancasPessoais.Desktop.Views;

@@ -14,14 +14,14 @@ public partial class RestoreConfirmDialog : Window
 
     public RestoreConfirmDialog(BackupInfo info) : this()
     {
-        var size = info.FileSize / 1024.0;
+        var tamanhoKb = info.FileSize / 1024.0;
         AddDetail("Ficheiro", Path.GetFileName(info.Path));
         AddDetail("Criado em", info.Metadata.CreatedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm"));
         AddDetail("Dispositivo origem", info.Metadata.DeviceId);
         AddDetail("Versão da app", info.Metadata.AppVersion);
         AddDetail("Movimentos", info.Metadata.MovementsCount.ToString());
         AddDetail("Contas", info.Metadata.AccountsCount.ToString());
-        AddDetail("Tamanho", $"{size:N1} KB");
+        AddDetail("Tamanho", $"{tamanhoKb:N1} KB");
     }
 
     private void AddDetail(string label, string value)

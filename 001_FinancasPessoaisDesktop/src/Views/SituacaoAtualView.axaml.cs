@@ -49,7 +49,7 @@ public partial class SituacaoAtualView : UserControl
             await vm.LoadAsync();
     }
 
-    private async System.Threading.Tasks.Task<bool> OpenAccountEditorAsync(AccountEditorViewModel editorVm)
+    private async Task<bool> OpenAccountEditorAsync(AccountEditorViewModel editorVm)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
             return false;

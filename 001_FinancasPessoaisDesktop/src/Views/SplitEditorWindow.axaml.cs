@@ -7,7 +7,7 @@ using FinancasPessoais.Desktop.ViewModels;
 namespace FinancasPessoais.Desktop.Views;
 
 /// <summary>
-/// Janela modal de divisão de movimento (ADR 021). O Confirmar devolve o
+/// Janela modal de divisão de movimento. O Confirmar devolve o
 /// <c>SplitEditorResult</c> para o chamador.
 /// </summary>
 public partial class SplitEditorWindow : Window
@@ -45,7 +45,7 @@ public partial class SplitEditorWindow : Window
             return;
         }
 
-        // Divergente com partes: avisa, e a soma passa a ser o valor do movimento (ADR 023).
+        // Divergente com partes: avisa, e a soma passa a ser o valor do movimento.
         var soma = vm.Soma;
         var continua = await new SplitMismatchDialog(soma, vm.ValorMovimento).ShowDialog<bool>(this);
         if (!continua)

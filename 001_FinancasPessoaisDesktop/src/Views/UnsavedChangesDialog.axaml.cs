@@ -13,8 +13,8 @@ public partial class UnsavedChangesDialog : Window
 
     public UnsavedChangesDialog(DateTime? lastBackupAt) : this()
     {
-        DetailText.Text = lastBackupAt is { } when
-            ? $"Último backup: {when.ToLocalTime():dd/MM/yyyy HH:mm}."
+        DetailText.Text = lastBackupAt is { } backupAt
+            ? $"Último backup: {backupAt.ToLocalTime():dd/MM/yyyy HH:mm}."
             : "Ainda não foi criado nenhum backup.";
     }
 
